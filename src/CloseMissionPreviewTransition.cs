@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Rentetor.Helpers.Coroutines;
 using Rentetor.Tools;
-using Rentetor.Tools.Extensions;
 using Rentetor.Tools.FSM;
 using Rentetor.Tools.GUI;
 using UnityEngine;

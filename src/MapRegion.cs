@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Rentetor.ValleLia.Campaigns;
-using Rentetor.ValleLia.LevelBuilding;
 using Rentetor.Tools;
 using Rentetor.Tools.Navigation;
 using UnityEngine;
@@ -88,7 +87,7 @@ namespace Rentetor.ValleLia.StrategicMap
                 _onSelection -= callback;
             }
         }
-        public void FillNodes(List<StrategicMapNode> nodes, bool includeInactive)
+        public void FillNodes(List<StrategicMapNode> nodes, bool includeInactive = false)
         {
             foreach (StrategicMapNode node in _nodes)
             {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Rentetor.ValleLia.Missions;
 using Rentetor.ValleLia.Missions.UI;
 using Rentetor.Tools;
-using Rentetor.Tools.References;
 using UnityEngine;
 
 namespace Rentetor.ValleLia.StrategicMap

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Rentetor.Helpers.Coroutines;
 using Rentetor.ValleLia.Campaigns;
 using Rentetor.ValleLia.Characters;
 using Rentetor.ValleLia.Missions;
 using Rentetor.ValleLia.Missions.UI;
 using Rentetor.ValleLia.Pathfinding;
 using Rentetor.Tools;
-using Rentetor.Tools.FSM;
 using UnityEngine;
 
 namespace Rentetor.ValleLia.StrategicMap
@@ -18,8 +16,8 @@ namespace Rentetor.ValleLia.StrategicMap
     /// </summary>
     public class MissionSelectionController : Rentetor.Tools.FSM.StateController
     {
-        [SerializeField]                    Rentetor.Tools.Values.BoolValueRef    _verifyPathToBoss = new(false);
-        [SerializeField]                    Rentetor.Tools.Values.BoolValueRef    _showContinuousPath = new(false);
+        [SerializeField]                    Values.BoolValueRef    _verifyPathToBoss = new(false);
+        [SerializeField]                    Values.BoolValueRef    _showContinuousPath = new(false);
 
         [SerializeField] private MissionSpawnFactory             _spawnMissionFactory;
         
@@ -144,7 +142,7 @@ namespace Rentetor.ValleLia.StrategicMap
             }
         }
         
-        public void FillRegions(List<MapRegion> regions, bool includeInactive)
+        public void FillRegions(List<MapRegion> regions, bool includeInactive = false)
         {
             using (PoolableList<MapRegion>.Pool(out List<MapRegion> reg))
             {
@@ -160,7 +158,7 @@ namespace Rentetor.ValleLia.StrategicMap
             }
         }
         
-        public void FillNodes(List<StrategicMapNode> nodes, bool includeInactive)
+        public void FillNodes(List<StrategicMapNode> nodes, bool includeInactive = false)
         {
             using (PoolableList<MapRegion>.Pool(out List<MapRegion> reg))
             {

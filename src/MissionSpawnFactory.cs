@@ -1,6 +1,5 @@
 using Rentetor.ValleLia.Campaigns;
 using System.Collections.Generic;
-using Sirenix.Utilities;
 using UnityEngine;
 using Rentetor.Tools;
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Rentetor.ValleLia.Campaigns;
-using Rentetor.Scene.Generation;
 using Rentetor.ValleLia.Missions;
 using Rentetor.Tools;
 using UnityEngine;
-using SysQol;
 using UnityEngine.Serialization;
 
 namespace Rentetor.ValleLia.StrategicMap

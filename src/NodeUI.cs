@@ -1,4 +1,3 @@
-using Rentetor.Attributes;
 using Rentetor.ValleLia.Campaigns;
 using Rentetor.Tools;
 using Rentetor.Tools.FSM;

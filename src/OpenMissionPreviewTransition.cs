@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Rentetor.Helpers.Coroutines;
 using Rentetor.Tools;
-using Rentetor.Tools.Extensions;
 using Rentetor.Tools.FSM;
 using Rentetor.Tools.GUI;
 using UnityEngine;
@@ -15,9 +14,9 @@ namespace Rentetor.ValleLia.StrategicMap
 
         [SerializeField] private MissionSelectionController _controller;
         
-        [SerializeField] private Rentetor.Tools.Values.RectTransformValueRef _missionPreviewRect;
+        [SerializeField] private Values.RectTransformValueRef _missionPreviewRect;
         [SerializeField] private RectProviderReference     _missionPreviewFrame;
-        [SerializeField] private Rentetor.Tools.Values.RectTransformValueRef _missionPreviewMaskRect;
+        [SerializeField] private Values.RectTransformValueRef _missionPreviewMaskRect;
         [SerializeField] private RectProviderReference     _missionPreviewMaskFrame;
         [SerializeField] private RectProviderReference     _missionPreviewFullScreen;
 

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Rentetor.Attributes;
 using Rentetor.Helpers.Coroutines;
-using Rentetor.ValleLia.Alert;
 using Rentetor.ValleLia.Campaigns;
 using Rentetor.Tools;
 using Rentetor.Tools.Extensions;

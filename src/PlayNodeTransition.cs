@@ -1,9 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
-using Rentetor.Attributes;
 using Rentetor.Tools;
 using UnityEngine;
-using Values;
 
 namespace Rentetor.ValleLia.StrategicMap
 {

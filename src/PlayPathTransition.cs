@@ -1,11 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
-using Rentetor.Attributes;
 using Rentetor.Helpers.Coroutines;
 using Rentetor.Tools;
 using Rentetor.Tools.FSM;
 using UnityEngine;
-using Values;
 
 namespace Rentetor.ValleLia.StrategicMap
 {

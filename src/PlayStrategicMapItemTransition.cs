@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Rentetor.Attributes;
 using Rentetor.Attributes.Drawers;
 using Rentetor.Helpers.Coroutines;
 using Rentetor.Tools;

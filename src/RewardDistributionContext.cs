@@ -1,5 +1,6 @@
 #nullable enable
 using System.Collections.Generic;
+using System.Linq;
 using Rentetor.ValleLia.Missions;
 using Rentetor.Tools.Extensions;
 using UnityEngine;

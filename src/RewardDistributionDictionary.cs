@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Rentetor.Extensions;
+using System.Linq;
 using Rentetor.ValleLia.Campaigns;
 using Rentetor.ValleLia.Difficulty;
 using Rentetor.ValleLia.Missions;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Rentetor.Attributes;
 using Rentetor.ValleLia.Missions;
 using Rentetor.Tools;
-using Rentetor.Tools.Extensions;
 using Rentetor.Tools.FSM;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rentetor.Attributes;
 using Rentetor.ValleLia.Missions;
 using Rentetor.Tools;
 using Rentetor.Tools.Extensions;
@@ -268,7 +267,7 @@ namespace Rentetor.ValleLia.StrategicMap
                 }
                 var sheet = _missionsTable.GetSheet(data.MissionId);
                 node.SetNodeSeed(data.Seed);
-                node.RestoreType(currentNodeId == nodeId ? EStrategicNodeType.Current : EStrategicNodeType.Standard);
+                node.RestoreType(currentNodeId == nodeId ? EStrategicNodeType.EntryPoint : EStrategicNodeType.Standard);
                 var rewards = data.Rewards;
                 rewards.TryGetReward(sheet, ref mainReward  , EMissionRewardCategory.Main);
                 rewards.TryGetReward(sheet, ref secondaryReward, EMissionRewardCategory.Secondary);

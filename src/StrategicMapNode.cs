@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Alert;
 using Rentetor.Helpers.Coroutines;
 using Rentetor.ValleLia.Campaigns;
 using Rentetor.ValleLia.Missions;
@@ -9,14 +8,12 @@ using Rentetor.ValleLia.Missions.UI;
 using Rentetor.ValleLia.Pathfinding;
 using Rentetor.Tools;
 using Rentetor.Tools.Extensions;
-using Rentetor.Tools.FSM;
 using Rentetor.Tools.GUI;
 using Rentetor.Tools.ValueTarget;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.Serialization;
-using Values;
 using Random = System.Random;
 
 namespace Rentetor.ValleLia.StrategicMap

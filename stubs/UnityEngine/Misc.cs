@@ -40,7 +40,7 @@ namespace UnityEngine
         {
             if (!unityLogger.logEnabled) return;
             string text = message?.ToString() ?? "Null";
-            Console.WriteLine(type == LogType.Log ? text : $"[{type}] {text}");
+            Console.Error.WriteLine(type == LogType.Log ? text : $"[{type}] {text}");
             Application.Emit(text, type);
         }
     }

@@ -59,6 +59,13 @@ namespace UnityEngine
             foreach (var child in other._children.ToArray()) child.SetParentSilently(this);
         }
 
+        public void SetAsLastSibling()
+        {
+            if (_parent == null) return;
+            _parent._children.Remove(this);
+            _parent._children.Add(this);
+        }
+
         public bool IsChildOf(Transform other)
         {
             for (var t = this; t != null; t = t._parent) if (t == other) return true;

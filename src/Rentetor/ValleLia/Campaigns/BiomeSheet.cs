@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Rentetor.ValleLia.Campaigns
+{
+	[CreateAssetMenu(fileName = "BiomeSheet", menuName = "ValleLia/Campaigns/BiomeSheet")]
+	public class BiomeSheet : RentetorScriptableObject
+	{
+	}
+}

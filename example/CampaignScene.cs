@@ -25,7 +25,7 @@ namespace StrategicMap.Example
     /// would load (sheets, tables, computers, the map view prefab in the Addressables catalogue, the
     /// builder, the states and their transition views), with their serialized fields set.
     /// </summary>
-    public sealed class CampaignScene
+    public sealed class CampaignScene : IDisposable
     {
         public const string MapViewKey = "campaign-map-view";
 
@@ -60,6 +60,15 @@ namespace StrategicMap.Example
             var scene = new CampaignScene();
             scene.Build(CampaignFile.Parse(File.ReadAllText(path)));
             return scene;
+        }
+
+        /// <summary>
+        /// Unloads the scene, as the engine does when another scene replaces it.
+        /// </summary>
+        public void Dispose()
+        {
+            Object.Destroy(_canvas);
+            Object.Destroy(_prefabs);
         }
 
         /// <summary>
@@ -388,7 +397,8 @@ namespace StrategicMap.Example
 
         /// <summary>
         /// The flow: region selection, focus, mission selection, preview, then the mission (played
-        /// outside the module) or back to the selection, and the return to the map after it.
+        /// outside the module) or back to the selection, and the return to the map after it, where
+        /// a mission that triggered the boss spawns it.
         /// </summary>
         private void BuildTransitions(GameObject flow, RectTransform canvas)
         {
@@ -476,6 +486,7 @@ namespace StrategicMap.Example
             Preview.AddChoice("go", Mission, goTo);
             Preview.AddChoice("cancel", Missions, close);
             Mission.AddChoice("back", Missions, autoSelect, paths, nodes);
+            Mission.AddChoice("boss", Missions, autoSelect, boss, paths, nodes);
         }
 
         private static void Join(StateController from, StateController to, params TransitionView[] transitions)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Rentetor.Helpers.Coroutines;
 using Rentetor.Tools.GUI;
 using Rentetor.Tools.ValueTarget;
 using Rentetor.ValleLia.StrategicMap;
@@ -89,11 +88,9 @@ namespace StrategicMap.Example
                     scene.Preview.Choose(input);
                     break;
                 case "back":
+                case "boss":
                     scene.Missions.SetUpNodes();
                     scene.Mission.Choose(input);
-                    break;
-                case "boss":
-                    CoroutineHelper.StartCoroutine(scene.Transitions["spawn-boss"].Run());
                     break;
                 case "save":
                     File.WriteAllText(argument, scene.Context.Serialize());

@@ -254,9 +254,6 @@ namespace Rentetor.ValleLia.StrategicMap
             string currentNodeId = SaveData.VisitedNodeNames.First();
             if (currentNodeId.IsNullOrEmpty() && TryGetFirstNode(allNodes, out var first)) currentNodeId = first.UniqueId;
             bool success = true;
-            // Declared outside the loop, so a node whose reward lookup fails keeps the reward left
-            // by the previous node.
-            MissionReward mainReward = default, secondaryReward = default;
             foreach (var node in allNodes)
             {
                 string nodeId = node.UniqueId;
@@ -269,6 +266,8 @@ namespace Rentetor.ValleLia.StrategicMap
                 node.SetNodeSeed(data.Seed);
                 node.RestoreType(currentNodeId == nodeId ? EStrategicNodeType.EntryPoint : EStrategicNodeType.Standard);
                 var rewards = data.Rewards;
+                // Declared per node, so a node whose reward lookup fails gets no reward.
+                MissionReward mainReward = default, secondaryReward = default;
                 rewards.TryGetReward(sheet, ref mainReward  , EMissionRewardCategory.Main);
                 rewards.TryGetReward(sheet, ref secondaryReward, EMissionRewardCategory.Secondary);
                 SPickedMission pickedMission = new SPickedMission

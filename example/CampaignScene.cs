@@ -391,7 +391,7 @@ namespace StrategicMap.Example
             Set(Missions, "_selectedCharacter", SelectedCharacter);
             Preview = flow.AddComponent<HostState>();
             Mission = flow.AddComponent<HostState>();
-            BuildTransitions(flow, canvas);
+            BuildTransitions(flow, canvas, mapRoot, regionRoot);
             _canvas.SetActive(true);
         }
 
@@ -400,7 +400,7 @@ namespace StrategicMap.Example
         /// outside the module) or back to the selection, and the return to the map after it, where
         /// a mission that triggered the boss spawns it.
         /// </summary>
-        private void BuildTransitions(GameObject flow, RectTransform canvas)
+        private void BuildTransitions(GameObject flow, RectTransform canvas, RectTransform mapRoot, RectTransform regionRoot)
         {
             var preview = Rect("Preview", canvas, false);
             var previewGroup = preview.gameObject.AddComponent<CanvasGroup>();
@@ -424,37 +424,28 @@ namespace StrategicMap.Example
             Set(focus, "_previousSkybox", flow.AddComponent<SpriteTarget>());
             Set(focus, "_skybox", flow.AddComponent<SpriteTarget>());
             Set(focus, "_lerp", flow.AddComponent<FloatTarget>());
-            Set(focus, "_rects", new List<RectTransform> { (RectTransform)Get(Builder, "_regionRoot"), ((RectTransform)Get(Builder, "_regionRoot")).parent.GetChild(0) as RectTransform });
+            Set(focus, "_rects", new List<RectTransform> { mapRoot, regionRoot });
+
+            void PreviewRects(TransitionView view, CanvasFade hide, CanvasFade show)
+            {
+                Set(view, "_controller", Missions);
+                Set(view, "_missionPreviewRect", previewRef);
+                Set(view, "_missionPreviewMaskRect", maskRef);
+                Set(view, "_missionPreviewFullScreen", new RectProviderReference { RectTransform = fullScreen });
+                Set(view, "_preview", previewGroup);
+                Set(view, "_toHide", new List<CanvasFade> { hide });
+                Set(view, "_toShow", show == null ? new List<CanvasFade>() : new List<CanvasFade> { show });
+            }
 
             var open = Transition<OpenMissionPreviewTransition>(flow, "open-preview");
-            Set(open, "_controller", Missions);
-            Set(open, "_missionPreviewRect", previewRef);
-            Set(open, "_missionPreviewMaskRect", maskRef);
+            PreviewRects(open, map, details);
             Set(open, "_missionPreviewFrame", new RectProviderReference { RectTransform = frame });
             Set(open, "_missionPreviewMaskFrame", new RectProviderReference { RectTransform = maskFrame });
-            Set(open, "_missionPreviewFullScreen", new RectProviderReference { RectTransform = fullScreen });
-            Set(open, "_preview", previewGroup);
-            Set(open, "_toHide", new List<CanvasFade> { map });
-            Set(open, "_toShow", new List<CanvasFade> { details });
-
             var close = Transition<CloseMissionPreviewTransition>(flow, "close-preview");
-            Set(close, "_controller", Missions);
-            Set(close, "_missionPreviewRect", previewRef);
-            Set(close, "_missionPreviewMaskRect", maskRef);
-            Set(close, "_missionPreviewFullScreen", new RectProviderReference { RectTransform = fullScreen });
-            Set(close, "_preview", previewGroup);
-            Set(close, "_toHide", new List<CanvasFade> { details });
-            Set(close, "_toShow", new List<CanvasFade> { map });
-
+            PreviewRects(close, details, map);
             var play = Transition<PlayMissionTransition>(flow, "play");
+            PreviewRects(play, details, null);
             Set(play, "_context", Context);
-            Set(play, "_controller", Missions);
-            Set(play, "_missionPreviewRect", previewRef);
-            Set(play, "_missionPreviewMaskRect", maskRef);
-            Set(play, "_missionPreviewFullScreen", new RectProviderReference { RectTransform = fullScreen });
-            Set(play, "_preview", previewGroup);
-            Set(play, "_toHide", new List<CanvasFade> { details });
-            Set(play, "_toShow", new List<CanvasFade>());
 
             var goTo = Transition<GoToStrategicMapNodeTransition>(flow, "go-to");
             Set(goTo, "_context", Context);

@@ -27,6 +27,7 @@ namespace Rentetor.ValleLia.StrategicMap
 		{
 			using (PoolableList<WaitForRentetorCoroutine>.Pool(out var coroutines))
 			{
+				_preview.ignoreParentGroups = true;
 				foreach (var to in _toHide)
 				{
 					coroutines.Add(to.FadeRoutine(false).StartCoroutine());

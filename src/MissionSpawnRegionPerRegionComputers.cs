@@ -30,7 +30,7 @@ namespace Rentetor.ValleLia.StrategicMap
 				return;
 			}
 
-			Debug.LogError($"{name} Generation {context.Region.name} <color=green>FAIL</color> after {retryCount}" +
+			Debug.LogError($"{name} Generation {context.Region.name} <color=green>FAIL</color> after {retryCount} / " +
 				$"{_maxRetryBaseStep.SafeGetOrDefault()} x {_maxRetryEachStep.SafeGetOrDefault()} retries.");
 		}
 

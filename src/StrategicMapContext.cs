@@ -223,9 +223,10 @@ namespace Rentetor.ValleLia.StrategicMap
                 var node     = allNodes[i];
                 nodeData.NodeId = node.UniqueId;
                 nodeData.Seed = node.Seed;
-                // Overwriting keeps the saved IsNarrative and rewards of existing entries; only
-                // id, seed and mission are refreshed.
-                nodeData.MissionId = node.GetMission().Safe()?.UniqueId;
+                // Overwriting refreshes every field, so the rewards match the node's new mission.
+                nodeData.MissionId = node.GetMission(out var picked).Safe()?.UniqueId;
+                nodeData.IsNarrative = node.IsNarrative;
+                nodeData.Rewards = new(picked.mainReward, picked.secondaryReward);
             }
             for (int i = nodes.Count; i < allNodes.Count; i++)
             {

@@ -13,7 +13,6 @@ namespace UnityEngine.AddressableAssets
         public AssetReference() { }
         public AssetReference(string guid) => m_AssetGUID = guid;
 
-        public string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID;
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
         public override string ToString() => $"[{m_AssetGUID}]";
@@ -83,7 +82,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal AsyncOperationHandle(Operation operation) => _operation = operation;
 
         public bool IsValid() => _operation != null && _operation.valid;
-        public bool IsDone => _operation != null;
         public AsyncOperationStatus Status => _operation == null ? AsyncOperationStatus.None : _operation.succeeded ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public T Result => _operation?.result is T result ? result : default;
         public T WaitForCompletion() => Result;

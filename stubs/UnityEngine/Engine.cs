@@ -7,9 +7,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; private set; } = 1f / 60f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; private set; }
-        public static float unscaledTime => time;
         public static int frameCount { get; private set; }
 
         /// <summary>
@@ -52,8 +50,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     internal static class Engine
     {

@@ -11,7 +11,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         private bool _wasActive;
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -26,7 +25,6 @@ namespace UnityEngine
         internal List<Component> Components => _components;
 
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -115,14 +113,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _components.Find(c => c is T) is T t ? t : default;
-        public Component GetComponent(Type type) => _components.Find(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (var c in _components) if (c is T t) results.Add(t);
-        }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -176,15 +166,10 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
 
         internal virtual void OnActivated() { }
         internal virtual void OnDeactivated() { }
@@ -254,8 +239,6 @@ namespace UnityEngine
             return Engine.Start(this, routine);
         }
 
-        public void StopCoroutine(Coroutine routine) => Engine.Stop(routine);
-        public void StopAllCoroutines() => Engine.StopAll(this);
     }
 
     public class ScriptableObject : Object

@@ -11,16 +11,8 @@ namespace UnityEngine
 
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-        public float this[int index]
-        {
-            get => index == 0 ? x : y;
-            set { if (index == 0) x = value; else y = value; }
-        }
-
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
-        public static Vector2 up => new(0, 1);
-        public static Vector2 right => new(1, 0);
         public float magnitude => MathF.Sqrt(x * x + y * y);
 
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
@@ -32,11 +24,9 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).magnitude < 1e-5f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
 
         public bool Equals(Vector2 other) => x == other.x && y == other.y;
@@ -53,20 +43,15 @@ namespace UnityEngine
         public Vector3(float x, float y, float z = 0) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new(0, 0, 0);
-        public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 right => new(1, 0, 0);
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -107,7 +92,6 @@ namespace UnityEngine
         public float xMax { get => m_XMin + m_Width; set => m_Width = value - m_XMin; }
         public float yMax { get => m_YMin + m_Height; set => m_Height = value - m_YMin; }
 
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.position == b.position && a.size == b.size;
@@ -138,7 +122,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
-        public bool Contains(Vector3 point) => ClosestPoint(point) == point;
     }
 
     [Serializable]
@@ -150,8 +133,6 @@ namespace UnityEngine
 
         public static Color red => new(1, 0, 0);
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
-        public static Color clear => new(0, 0, 0, 0);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
@@ -161,21 +142,8 @@ namespace UnityEngine
         public const float Epsilon = float.Epsilon;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0, 1);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0;
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Min(int a, int b) => Math.Min(a, b);
-        public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Abs(float value) => Math.Abs(value);
-        public static float Sqrt(float value) => MathF.Sqrt(value);
-        public static int RoundToInt(float value) => (int)MathF.Round(value, MidpointRounding.ToEven);
-        public static int FloorToInt(float value) => (int)MathF.Floor(value);
-        public static int CeilToInt(float value) => (int)MathF.Ceiling(value);
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
     }
 
     [Serializable]
@@ -199,16 +167,9 @@ namespace UnityEngine
 
         public AnimationCurve(params Keyframe[] keys) => _keys.AddRange(keys);
 
-        public Keyframe[] keys => _keys.ToArray();
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new(new Keyframe(timeStart, valueStart, 0, slope), new Keyframe(timeEnd, valueEnd, slope, 0));
-        }
 
         public float Evaluate(float time)
         {
@@ -279,8 +240,5 @@ namespace UnityEngine
             ulong range = (ulong)((long)maxExclusive - minInclusive);
             return (int)(minInclusive + (long)(NextUInt() % range));
         }
-
-        /// <summary>A float in [min, max].</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
     }
 }

@@ -108,7 +108,6 @@ namespace UnityEngine
     {
         public string fileName { get; set; }
         public string menuName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

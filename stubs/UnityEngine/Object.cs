@@ -49,10 +49,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Instantiate(original, parent);
 
         /// <summary>

@@ -65,12 +65,6 @@ namespace UnityEngine
             _parent._children.Remove(this);
             _parent._children.Add(this);
         }
-
-        public bool IsChildOf(Transform other)
-        {
-            for (var t = this; t != null; t = t._parent) if (t == other) return true;
-            return false;
-        }
     }
 
     /// <summary>
@@ -79,8 +73,6 @@ namespace UnityEngine
     /// </summary>
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-
         [SerializeField] private Vector2 _anchorMin = new(0.5f, 0.5f);
         [SerializeField] private Vector2 _anchorMax = new(0.5f, 0.5f);
         [SerializeField] private Vector2 _anchoredPosition;
@@ -142,14 +134,6 @@ namespace UnityEngine
                 _sizeDelta += offset;
                 _anchoredPosition += Vector2.Scale(offset, _pivot);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 delta = _sizeDelta;
-            delta[i] = size - ParentRect.size[i] * (_anchorMax[i] - _anchorMin[i]);
-            _sizeDelta = delta;
         }
 
         /// <summary>

@@ -18,7 +18,6 @@ namespace Rentetor.Tools
         private static readonly Stack<T> _free = new();
         private static readonly HashSet<T> _freeSet = new(ReferenceEqualityComparer.Instance);
 
-        public static int FreeCount => _free.Count;
 
         public static T Get()
         {
@@ -48,7 +47,6 @@ namespace Rentetor.Tools
     public sealed class PoolableList<T> : IDisposable
     {
         private List<T> _list;
-        public List<T> Value => _list;
 
         public static PoolableList<T> Pool(out List<T> list)
         {
@@ -76,7 +74,6 @@ namespace Rentetor.Tools
     public sealed class PoolableHashSet<T> : IDisposable
     {
         private HashSet<T> _set;
-        public HashSet<T> Value => _set;
 
         public static PoolableHashSet<T> Pool(out HashSet<T> set)
         {
@@ -97,7 +94,6 @@ namespace Rentetor.Tools
     public sealed class PoolableDictionary<K, V> : IDisposable
     {
         private Dictionary<K, V> _dictionary;
-        public Dictionary<K, V> Value => _dictionary;
 
         public static PoolableDictionary<K, V> Pool(out Dictionary<K, V> dictionary)
         {
@@ -118,7 +114,6 @@ namespace Rentetor.Tools
     public sealed class PoolableStringBuilder : IDisposable
     {
         private StringBuilder _builder;
-        public StringBuilder Value => _builder;
 
         public static PoolableStringBuilder Pool(out StringBuilder builder)
         {

@@ -47,8 +47,6 @@ namespace Rentetor.Tools
 
         public IntRange(int min, int max) { _min = min; _max = max; }
 
-        public int Min { get => _min; set => _min = value; }
-        public int Max { get => _max; set => _max = value; }
 
         /// <summary>A draw in [Min, Max] through the engine's generator; Min when the range is empty.</summary>
         public int Random() => _max <= _min ? _min : UnityEngine.Random.Range(_min, _max + 1);

@@ -26,7 +26,6 @@ namespace Rentetor.Tools
         [SerializeField] private V _value;
 
         public Pair() { }
-        public Pair(K key, V value) { _key = key; _value = value; }
 
         public K Key { get => _key; set => _key = value; }
         public V Value { get => _value; set => _value = value; }
@@ -133,7 +132,6 @@ namespace Rentetor.Tools
         private readonly StringBuilder _builder = new();
         private int _depth;
 
-        public int Depth => _depth;
 
         public readonly struct Scope : IDisposable
         {
@@ -143,12 +141,6 @@ namespace Rentetor.Tools
         }
 
         public Scope GetScope() => new Scope(this);
-
-        public LogString AppendLine(string line)
-        {
-            _builder.Append('\t', _depth).AppendLine(line);
-            return this;
-        }
 
         public void Clear() => _builder.Clear();
         public override string ToString() => _builder.ToString();
@@ -168,35 +160,8 @@ namespace Rentetor.Tools
 
     public static class LockableUpdateableExtensions
     {
-        private static int _lockCount;
-        private static readonly List<ILockableUpdateable> _delayed = new();
-
-        public static bool IsLocked => _lockCount > 0;
-
-        public readonly struct UpdateLock : IDisposable
-        {
-            private readonly bool _held;
-            internal UpdateLock(bool held) => _held = held;
-            /// <summary>Releasing the last lock calls every delayed callback once, in request order.</summary>
-            public void Dispose()
-            {
-                if (!_held || _lockCount <= 0 || --_lockCount > 0) return;
-                var delayed = _delayed.ToArray();
-                _delayed.Clear();
-                foreach (var item in delayed) item.CallUpdateCallback();
-            }
-        }
-
-        /// <summary>Holds back update callbacks until the returned lock (and every other) is disposed.</summary>
-        public static UpdateLock LockUpdates() { _lockCount++; return new UpdateLock(true); }
-
-        /// <summary>Calls the update callback now, or once when updates get unlocked.</summary>
-        public static void TryCallUpdateCallbackOrDelay(this ILockableUpdateable updateable)
-        {
-            if (updateable == null) return;
-            if (!IsLocked) updateable.CallUpdateCallback();
-            else if (!_delayed.Contains(updateable)) _delayed.Add(updateable);
-        }
+        /// <summary>Calls the update callback now: nothing in this module locks updates, so none is delayed.</summary>
+        public static void TryCallUpdateCallbackOrDelay(this ILockableUpdateable updateable) => updateable?.CallUpdateCallback();
     }
 
     public static class Tick
@@ -216,7 +181,6 @@ namespace Rentetor.Tools
         public const int MaxSteps = 100000;
         [SerializeField] private bool _enabled;
 
-        public bool Enabled { get => _enabled; set => _enabled = value; }
 
         public IEnumerator Skip(IEnumerator routine)
         {

@@ -37,7 +37,6 @@ namespace Values
         }
 
         public T Value => _shared != null ? _shared.Value : _constant;
-        public T Constant { get => _constant; set => _constant = value; }
 
         public bool TryGetSharedValue(out TShared shared)
         {
@@ -56,7 +55,6 @@ namespace Values
     {
         public BoolValueRef() { }
         public BoolValueRef(bool value) : base(value) { }
-        public BoolValueRef(BoolValueRef other) : base(other) { }
     }
 
     [Serializable] public class IntValueRef : ValueRef<int, IntValue>
@@ -70,28 +68,24 @@ namespace Values
     {
         public FloatValueRef() { }
         public FloatValueRef(float value) : base(value) { }
-        public FloatValueRef(FloatValueRef other) : base(other) { }
     }
 
     [Serializable] public class StringValueRef : ValueRef<string, StringValue>
     {
         public StringValueRef() { }
         public StringValueRef(string value) : base(value) { }
-        public StringValueRef(StringValueRef other) : base(other) { }
     }
 
     [Serializable] public class CurveValueRef : ValueRef<AnimationCurve, CurveValue>
     {
         public CurveValueRef() { }
         public CurveValueRef(AnimationCurve value) : base(value) { }
-        public CurveValueRef(CurveValueRef other) : base(other) { }
     }
 
     [Serializable] public class RectTransformValueRef : ValueRef<RectTransform, RectTransformValue>
     {
         public RectTransformValueRef() { }
         public RectTransformValueRef(RectTransform value) : base(value) { }
-        public RectTransformValueRef(RectTransformValueRef other) : base(other) { }
     }
 
     /// <summary>
@@ -108,8 +102,6 @@ namespace Values
         public List<T> GetValue => _value ??= new List<T>();
         /// <summary>Same list as <see cref="GetValue"/>.</summary>
         public List<T> Value => GetValue;
-        public int Count => GetValue.Count;
-        public T this[int index] => GetValue[index];
 
         public void Add(T item) { GetValue.Add(item); NotifyChanged(); }
 
@@ -120,7 +112,6 @@ namespace Values
             return true;
         }
 
-        public void Set(int index, T item) { GetValue[index] = item; NotifyChanged(); }
 
         /// <summary>Replaces the whole content.</summary>
         public void Set(IEnumerable<T> items)

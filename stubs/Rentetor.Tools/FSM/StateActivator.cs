@@ -9,7 +9,6 @@ namespace Rentetor.Tools.FSM
 
         private bool _initialized;
 
-        public StateController State { get => _state; set => _state = value; }
 
         /// <summary>Called once, before the first check.</summary>
         protected virtual void Init() { }

@@ -22,7 +22,6 @@ namespace Rentetor.Tools.FSM
         public bool IsActive => _isActive;
         /// <summary>True from a granted <see cref="TryRequestNextState"/> until the next state is entered.</summary>
         public bool IsTransitioning => _isTransitioning;
-        public StateController NextState => _nextState;
 
         protected abstract void Activate();
         protected abstract void Deactivate();

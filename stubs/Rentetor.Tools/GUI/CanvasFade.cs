@@ -12,7 +12,6 @@ namespace Rentetor.Tools.GUI
 
         /// <summary>The faded group: the serialized one, else the one on this object.</summary>
         public CanvasGroup Group { get => _group != null ? _group : _group = GetComponent<CanvasGroup>(); set => _group = value; }
-        public float Duration { get => _duration; set => _duration = value; }
 
         /// <summary>Brings the group's alpha from where it is to 1 (show) or 0 (hide) over the duration.</summary>
         public IEnumerator FadeRoutine(bool show)

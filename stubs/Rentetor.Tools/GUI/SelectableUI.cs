@@ -14,7 +14,6 @@ namespace Rentetor.Tools.GUI
         [SerializeField] List<TElement> _elements;
 
         public T Instance { get; private set; }
-        public TRef Reference { get => _reference; set => _reference = value; }
         /// <summary>The serialized elements; when none are set, those found under this object.</summary>
         public List<TElement> Elements
         {

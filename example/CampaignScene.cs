@@ -30,7 +30,6 @@ namespace StrategicMap.Example
         public const string MapViewKey = "campaign-map-view";
 
         public CampaignSheet Campaign;
-        public MissionsTable MissionsTable;
         public StrategicMapContext Context;
         public MissionSpawnFactory Factory;
         public StrategicMapBuilder Builder;
@@ -41,8 +40,7 @@ namespace StrategicMap.Example
         public MissionRewardReference SelectedMainReward, SelectedSecondaryReward;
         public CharacterReference SelectedCharacter;
         public RectTransform PlayerSign;
-        public RewardDistributionTable MainDistribution, SecondaryDistribution;
-        public ForbiddenRewardCombinaisonsTable Forbidden;
+        public RewardDistributionTable MainDistribution;
         public MissionVariantTagsTable Variants;
         public readonly Dictionary<string, MissionSheet> Sheets = new();
         public readonly Dictionary<string, MissionReward> Rewards = new();
@@ -144,7 +142,7 @@ namespace StrategicMap.Example
                 Addressables.Catalog[reward.Icon] = new Sprite { name = reward.Icon };
                 Rewards[reward.Id] = asset;
             }
-            MissionsTable = Asset<MissionsTable>("Missions");
+            var missionsTable = Asset<MissionsTable>("Missions");
             foreach (var mission in file.Missions)
             {
                 var sheet = Asset<MissionSheet>(mission.Id);
@@ -157,7 +155,7 @@ namespace StrategicMap.Example
                 Set(sheet, "_backupRewards", mission.Backup.Select(id => Rewards[id]).ToList());
                 Sheets[mission.Id] = sheet;
             }
-            Set(MissionsTable, "_missions", Sheets.Values.ToList());
+            Set(missionsTable, "_missions", Sheets.Values.ToList());
             foreach (var (name, ids) in file.Pools)
             {
                 Pools[name] = Asset<MissionPool>(name);
@@ -174,8 +172,8 @@ namespace StrategicMap.Example
             }
             Set(Variants, "_tags", tags);
 
-            Forbidden = Asset<ForbiddenRewardCombinaisonsTable>("Forbidden");
-            var entries = NewList(Forbidden, "_entries");
+            var forbiddenTable = Asset<ForbiddenRewardCombinaisonsTable>("Forbidden");
+            var entries = NewList(forbiddenTable, "_entries");
             foreach (var forbidden in file.Forbidden)
             {
                 object entry = NewElement(entries);
@@ -186,8 +184,8 @@ namespace StrategicMap.Example
 
             MainDistribution = Asset<RewardDistributionTable>("MainDistribution");
             Set(MainDistribution, "_default", Distribution(file.MainDistribution));
-            SecondaryDistribution = Asset<RewardDistributionTable>("SecondaryDistribution");
-            Set(SecondaryDistribution, "_default", Distribution(file.SecondaryDistribution));
+            var secondaryDistribution = Asset<RewardDistributionTable>("SecondaryDistribution");
+            Set(secondaryDistribution, "_default", Distribution(file.SecondaryDistribution));
 
             Campaign = Asset<CampaignSheet>(file.Name);
             var regionSheets = new List<RegionSheet>();
@@ -201,11 +199,11 @@ namespace StrategicMap.Example
             var overrides = Asset<SpawnOverrideComputer>("Overrides");
             var distribution = Asset<PickRegionRewardsDistributionComputer>("Distribution");
             Set(distribution, "_mainDistribution", MainDistribution);
-            Set(distribution, "_secondaryDistribution", SecondaryDistribution);
+            Set(distribution, "_secondaryDistribution", secondaryDistribution);
             var pick = Asset<PickRegionMissionWithPickedRewardComputer>("Pick");
             Set(pick, "_variants", Variants);
             Set(pick, "_distribution", MainDistribution);
-            Set(pick, "_forbiddenRewardCombinaisonsTable", Forbidden);
+            Set(pick, "_forbiddenRewardCombinaisonsTable", forbiddenTable);
             var chain = Asset<MissionSpawnRegionPerRegionComputers>("Regions");
             Set(chain, "_computers", new List<MissionSpawnRegionComputer> { layout, seeds, overrides, distribution, pick });
             var fallback = Asset<SpawnMissionFallbackComputer>("Fallback");
@@ -213,7 +211,7 @@ namespace StrategicMap.Example
             Set(Factory, "_computers", new MissionSpawnComputer[] { chain, fallback });
 
             Context = Asset<StrategicMapContext>("Context");
-            Set(Context, "_missionsTable", MissionsTable);
+            Set(Context, "_missionsTable", missionsTable);
         }
 
         private MissionRewardType RewardType(string name)

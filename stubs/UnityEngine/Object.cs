@@ -109,7 +109,7 @@ namespace UnityEngine
             {
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || field.IsInitOnly) continue;
+                    if (field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly) continue;
                     if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) continue;
                     if (!IsSerializable(field.FieldType)) continue;
                     list.Add(field);
@@ -125,7 +125,7 @@ namespace UnityEngine
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializable(type.GetGenericArguments()[0]);
             if (type.IsAbstract || type.IsInterface || typeof(Delegate).IsAssignableFrom(type)) return false;
             if (type.Namespace != null && type.Namespace.StartsWith("System")) return false;
-            return type.IsSerializable;
+            return type.IsDefined(typeof(SerializableAttribute), false);
         }
 
         public static object CreateInstance(Type type)
@@ -162,7 +162,7 @@ namespace UnityEngine
                 foreach (var item in list) copy.Add(Copy(item, map, depth + 1));
                 return copy;
             }
-            if (!type.IsSerializable) return type.IsValueType ? value : null;
+            if (!type.IsDefined(typeof(SerializableAttribute), false)) return type.IsValueType ? value : null;
             object clone = type.IsValueType ? value : CreateInstance(type);
             CopyFields(value, clone, map, depth);
             return clone;

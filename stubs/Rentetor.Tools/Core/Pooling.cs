@@ -43,17 +43,35 @@ namespace Rentetor.Tools
         public static bool Free<T>(T item) where T : class => StaticPooler<T>.Free(item);
     }
 
-    /// <summary>Handle on a pooled list; Dispose clears the list and gives it back (once).</summary>
-    public sealed class PoolableList<T> : IDisposable
+    /// <summary>Handle on a pooled collection; Dispose clears it and gives it back (once).</summary>
+    public abstract class PooledHandle<THandle, TItem> : IDisposable
+        where THandle : PooledHandle<THandle, TItem>, new() where TItem : class
     {
-        private List<T> _list;
+        private TItem _item;
 
-        public static PoolableList<T> Pool(out List<T> list)
+        protected abstract void Clear(TItem item);
+
+        protected static THandle Take(out TItem item)
         {
-            list = StaticPooler<List<T>>.Get();
-            list.Clear();
-            return new PoolableList<T> { _list = list };
+            item = StaticPooler<TItem>.Get();
+            var handle = new THandle();
+            handle.Clear(item);
+            ((PooledHandle<THandle, TItem>)handle)._item = item;
+            return handle;
         }
+
+        public void Dispose()
+        {
+            if (_item == null) return;
+            Clear(_item);
+            StaticPooler<TItem>.Free(_item);
+            _item = null;
+        }
+    }
+
+    public sealed class PoolableList<T> : PooledHandle<PoolableList<T>, List<T>>
+    {
+        public static PoolableList<T> Pool(out List<T> list) => Take(out list);
 
         public static PoolableList<T> Pool(IEnumerable<T> source, out List<T> list)
         {
@@ -62,73 +80,25 @@ namespace Rentetor.Tools
             return handle;
         }
 
-        public void Dispose()
-        {
-            if (_list == null) return;
-            _list.Clear();
-            StaticPooler<List<T>>.Free(_list);
-            _list = null;
-        }
+        protected override void Clear(List<T> list) => list.Clear();
     }
 
-    public sealed class PoolableHashSet<T> : IDisposable
+    public sealed class PoolableHashSet<T> : PooledHandle<PoolableHashSet<T>, HashSet<T>>
     {
-        private HashSet<T> _set;
-
-        public static PoolableHashSet<T> Pool(out HashSet<T> set)
-        {
-            set = StaticPooler<HashSet<T>>.Get();
-            set.Clear();
-            return new PoolableHashSet<T> { _set = set };
-        }
-
-        public void Dispose()
-        {
-            if (_set == null) return;
-            _set.Clear();
-            StaticPooler<HashSet<T>>.Free(_set);
-            _set = null;
-        }
+        public static PoolableHashSet<T> Pool(out HashSet<T> set) => Take(out set);
+        protected override void Clear(HashSet<T> set) => set.Clear();
     }
 
-    public sealed class PoolableDictionary<K, V> : IDisposable
+    public sealed class PoolableDictionary<K, V> : PooledHandle<PoolableDictionary<K, V>, Dictionary<K, V>>
     {
-        private Dictionary<K, V> _dictionary;
-
-        public static PoolableDictionary<K, V> Pool(out Dictionary<K, V> dictionary)
-        {
-            dictionary = StaticPooler<Dictionary<K, V>>.Get();
-            dictionary.Clear();
-            return new PoolableDictionary<K, V> { _dictionary = dictionary };
-        }
-
-        public void Dispose()
-        {
-            if (_dictionary == null) return;
-            _dictionary.Clear();
-            StaticPooler<Dictionary<K, V>>.Free(_dictionary);
-            _dictionary = null;
-        }
+        public static PoolableDictionary<K, V> Pool(out Dictionary<K, V> dictionary) => Take(out dictionary);
+        protected override void Clear(Dictionary<K, V> dictionary) => dictionary.Clear();
     }
 
-    public sealed class PoolableStringBuilder : IDisposable
+    public sealed class PoolableStringBuilder : PooledHandle<PoolableStringBuilder, StringBuilder>
     {
-        private StringBuilder _builder;
-
-        public static PoolableStringBuilder Pool(out StringBuilder builder)
-        {
-            builder = StaticPooler<StringBuilder>.Get();
-            builder.Clear();
-            return new PoolableStringBuilder { _builder = builder };
-        }
-
-        public void Dispose()
-        {
-            if (_builder == null) return;
-            _builder.Clear();
-            StaticPooler<StringBuilder>.Free(_builder);
-            _builder = null;
-        }
+        public static PoolableStringBuilder Pool(out StringBuilder builder) => Take(out builder);
+        protected override void Clear(StringBuilder builder) => builder.Clear();
     }
 
     /// <summary>A pooled box around a value, so several holders can share it; freed with StaticPooler.Free.</summary>

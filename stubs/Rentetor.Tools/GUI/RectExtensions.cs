@@ -1,4 +1,5 @@
 // Stands in for the studio's shared toolkit (GUI): world-rect helpers and rect animations on rect transforms.
+using System;
 using System.Collections;
 using Rentetor.Helpers.Coroutines;
 using UnityEngine;
@@ -64,26 +65,24 @@ namespace Rentetor.Tools
         public static IEnumerator LerpAnchoredPosition(this RectTransform transform, float duration, Vector3 to, AnimationCurve curve = null)
         {
             if (transform == null) yield break;
-            Vector2 from = transform.anchoredPosition;
-            foreach (float t in duration.LerpDuration(false))
-            {
-                transform.anchoredPosition = Vector2.LerpUnclamped(from, to, Evaluate(curve, t));
-                yield return null;
-            }
-            transform.anchoredPosition = Vector2.LerpUnclamped(from, to, Evaluate(curve, 1f));
+            yield return Lerp(duration, transform.anchoredPosition, to, curve, v => transform.anchoredPosition = v);
         }
 
         /// <summary>Moves the pivot to <paramref name="to"/> over the duration, one step a frame, along the curve.</summary>
         public static IEnumerator LerpPivot(this RectTransform transform, float duration, Vector2 to, AnimationCurve curve = null)
         {
             if (transform == null) yield break;
-            Vector2 from = transform.pivot;
+            yield return Lerp(duration, transform.pivot, to, curve, v => transform.pivot = v);
+        }
+
+        private static IEnumerator Lerp(float duration, Vector2 from, Vector2 to, AnimationCurve curve, Action<Vector2> set)
+        {
             foreach (float t in duration.LerpDuration(false))
             {
-                transform.pivot = Vector2.LerpUnclamped(from, to, Evaluate(curve, t));
+                set(Vector2.LerpUnclamped(from, to, Evaluate(curve, t)));
                 yield return null;
             }
-            transform.pivot = Vector2.LerpUnclamped(from, to, Evaluate(curve, 1f));
+            set(Vector2.LerpUnclamped(from, to, Evaluate(curve, 1f)));
         }
 
         private static float Evaluate(AnimationCurve curve, float t) => curve != null ? curve.Evaluate(t) : t;

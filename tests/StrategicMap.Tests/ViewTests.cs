@@ -15,8 +15,6 @@ namespace StrategicMap.Tests
 {
     public class ViewTests
     {
-        private sealed class Nav : MonoBehaviour, INavigable { }
-
         private static void Play(CampaignScene scene, params string[] inputs)
         {
             foreach (var input in inputs)
@@ -52,6 +50,9 @@ namespace StrategicMap.Tests
             Assert.Equal(gate.Seed, V<int>(gate.UI, "_seed"));
             Assert.True(B(mill.UI, "_isAvailable"));
             Assert.False(B(mill.UI, "_isVisited") || B(mill.UI, "_isCurrent"));
+            MissionSheetUi Sheet(string id) => (MissionSheetUi)CampaignScene.Get(scene.Node(id), "_missionUi");
+            Assert.Same(mill.GetMission(), Sheet("North-Mill").Instance);
+            Assert.Null(Sheet("North-Tower").Instance);
 
             Play(scene, "node North-Mill");
             Play(scene, Travel);
@@ -97,15 +98,17 @@ namespace StrategicMap.Tests
             shrine.SetState(S.Targetted, true);
             Assert.True(B(shrine.UI, "_isTargetted"));
 
-            // The mission sheet shows only in exactly CurrentNeighbour; the button needs ZoneNeighbour.
+            // The mission sheet shows while CurrentNeighbour is set; the button needs ZoneNeighbour.
             var sheet = (MissionSheetUi)CampaignScene.Get(ford, "_missionUi");
             var button = (LButton)CampaignScene.Get(ford, "_button");
             ford.SetState(S.CurrentNeighbour);
             Assert.Same(ford.GetMission(), sheet.Instance);
             Assert.False(button.interactable);
-            ford.SetState(S.CurrentNeighbour | S.ZoneNeighbour);
+            ford.SetState(S.ZoneNeighbour);
             Assert.Null(sheet.Instance);
             Assert.True(button.interactable);
+            ford.SetState(S.CurrentNeighbour | S.ZoneNeighbour);
+            Assert.Same(ford.GetMission(), sheet.Instance);
         }
 
         [Fact]
@@ -174,8 +177,7 @@ namespace StrategicMap.Tests
             var region = scene.Regions().Find(r => r.name == "North");
             var nodes = new List<StrategicMapNode>();
             region.FillNodes(nodes);
-            foreach (var n in nodes) n.gameObject.AddComponent<Nav>();
-            Nav NavOf(string id) => scene.Node(id).GetComponent<Nav>();
+            LButton NavOf(string id) => scene.Node(id).GetComponent<LButton>();
             var context = new NavigationContext();
 
             INavigable selected = NavOf("North-Ford");
@@ -186,7 +188,7 @@ namespace StrategicMap.Tests
             Assert.True(region.TryGetSelected(context, ref selected));
             Assert.Same(NavOf("North-Mill"), selected);
 
-            selected = region.gameObject.AddComponent<Nav>(); // not inside a node
+            selected = Region(scene, "North").GetComponent<LButton>(); // the region's button, not inside a node
             Assert.True(region.TryGetSelected(context, ref selected));
             Assert.Same(NavOf("North-Mill"), selected);
 

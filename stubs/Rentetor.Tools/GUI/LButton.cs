@@ -1,10 +1,11 @@
 // Stands in for the studio's shared toolkit (GUI): a button whose click the host delivers.
 using System;
+using Rentetor.Tools.Navigation;
 using UnityEngine;
 
 namespace Rentetor.Tools.GUI
 {
-    public class LButton : MonoBehaviour
+    public class LButton : MonoBehaviour, INavigable
     {
         [SerializeField] bool _interactable = true;
 

@@ -181,14 +181,12 @@ namespace Rentetor.ValleLia.StrategicMap
                     this.Missions[node] = pickedMission;
                 }
 
-                // This compares against the original mission, so when both rewards match, the
-                // second write keeps the original main reward and only the secondary is replaced.
                 if(mission.secondaryReward == rewardToOverride)
                 {
                     var pickedMission = new SPickedMission
                     {
                         mission = mission.mission,
-                        mainReward = mission.mainReward,
+                        mainReward = this.Missions[node].mainReward,
                         secondaryReward = overrideValue
                     };
 

@@ -380,7 +380,7 @@ namespace Rentetor.ValleLia.StrategicMap
                 return true;
             }
             firstNode = default;
-            return true;
+            return false;
         }
         private bool TryGetNeighbour(StrategicMapNode node, string uniqueId, out StrategicMapNode neighbour) =>
             TryGetNodeById(node.Neighbours, uniqueId, out neighbour);

@@ -448,9 +448,7 @@ namespace Rentetor.ValleLia.StrategicMap
         {
             if (_missionUi.IsNotNull())
             {
-                // Equality, not HasFlag: the sheet shows only when the state is exactly
-                // CurrentNeighbour.
-                if (State == EStrategicNodeState.CurrentNeighbour)
+                if (State.HasFlag(EStrategicNodeState.CurrentNeighbour))
                 {
                     _missionUi.SetInstance(_pickedMission.mission);
                 }

@@ -171,6 +171,22 @@ public class GenerationTests
     }
 
     [Fact]
+    public void OverrideRewardReplacesTheRewardWhereverAPickHoldsIt()
+    {
+        using var scene = CampaignScene.Load();
+        scene.Start(7);
+        var nodes = scene.Nodes();
+        var r = scene.Rewards;
+        var picks = new PickedMissionsContext { UndoStack = UndoableStack.Get() };
+        picks.PickMission(scene.Variants, nodes[1], new SPickedMission { mission = scene.Sheets["raid"], mainReward = r["gold"], secondaryReward = r["gold"] });
+        picks.PickMission(scene.Variants, nodes[2], new SPickedMission { mission = scene.Sheets["hold"], mainReward = r["gold"], secondaryReward = r["relic"] });
+        picks.PickMission(scene.Variants, nodes[3], new SPickedMission { mission = scene.Sheets["scout"], mainReward = r["supplies"], secondaryReward = r["gold"] });
+        picks.OverrideReward(r["gold"], r["gold-hoard"]);
+        string Rewards(StrategicMapNode node) => picks.TryGetPickedMission(node, out var p) ? $"{p.mainReward.name}/{p.secondaryReward.name}" : null;
+        Assert.Equal(new[] { "gold-hoard/gold-hoard", "gold-hoard/relic", "supplies/gold-hoard" }, nodes.Skip(1).Take(3).Select(Rewards));
+    }
+
+    [Fact]
     public void MainCountsAreClampedToTheOpenNodesAndEachIsPickedExactly()
     {
         foreach (int seed in new[] { 3, 7, 11 })

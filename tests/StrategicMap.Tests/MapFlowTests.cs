@@ -73,6 +73,16 @@ namespace StrategicMap.Tests
         }
 
         [Fact]
+        public void AMapWithoutAnEntryPointStartsWithNoCurrentNode()
+        {
+            using var scene = CampaignScene.Load();
+            foreach (var sheet in scene.RegionSheets.Values) sheet.Layouts.Clear();
+            scene.Start(7);
+            Assert.All(scene.Nodes(), n => Assert.Equal(S.None, n.State));
+            Assert.False(scene.PlayerSign.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void SetUpNodesRunsThroughThePathfindingWhenAsked()
         {
             using var scene = CampaignScene.Load();

@@ -109,6 +109,7 @@ namespace Rentetor.ValleLia.StrategicMap
 		internal void Reset(List<MapRegion> regions)
 		{
 			PickedMissions.Clear();
+			Random.Clear();
 			LogContext.Clear();
 
 			foreach (var regionContext in RegionContexts)

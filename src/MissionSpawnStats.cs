@@ -102,8 +102,12 @@ namespace Rentetor.ValleLia.StrategicMap
                 
                 simulContextEntry.Push(entry);
                 // Incremental update. Nothing is removed from the index, so a re-pushed seed keeps
-                // stale mission stats for missions it no longer places until Compute runs.
-                ComputeAdd(context, entry);
+                // stale mission stats for missions it no longer places until Compute runs. After
+                // deserialization the index is null and is rebuilt whole, this entry included.
+                if (_missionStat == null)
+                    Compute();
+                else
+                    ComputeAdd(context, entry);
             }
 
             public bool TryGet(MissionSheet mission, SSimulationSpawnContext simulContext, out CampaignMissionStats stats)
@@ -143,8 +147,10 @@ namespace Rentetor.ValleLia.StrategicMap
 
                 foreach (var mission in entry.Missions.Values)
                 {
-                    // MissionKey comes from a null-safe read and can be null for an entry without
-                    // a mission sheet, and a null dictionary key throws here.
+                    // MissionKey comes from a null-safe read and is null for an entry without a
+                    // mission sheet, which no mission can be looked up by, so it is not indexed.
+                    if (mission.MissionKey == null)
+                        continue;
                     if(!_missionStat.TryGetValue(mission.MissionKey, out var byMissions))
                         _missionStat[mission.MissionKey] = byMissions = new Dictionary<SSimulationSpawnContext, CampaignMissionStats>(capacity: 8);
                     if(!byMissions.TryGetValue(simulContext, out var value))
@@ -415,8 +421,8 @@ namespace Rentetor.ValleLia.StrategicMap
                 // A region without completion pools still gets one zero completion context, so it
                 // can be simulated.
                 contexts.AddNotNullNoDuplicate(new SSimulationSpawnContext{ Name = name, CompletionCount = 0 });
+                return;
             }
-            // Read again instead of using pools, so a null pools value is still enumerated here.
             foreach (var pool in regionSheet.EditorCompletion.CompletionPools)
             {
                 // The name joins the region and pool count with a question mark, for example a

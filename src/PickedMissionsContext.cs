@@ -100,8 +100,9 @@ namespace Rentetor.ValleLia.StrategicMap
             // what UndoPick later restores.
             UndoStack?.Push(new SUndoPickedMission(this, node));
 
-            // Re-picking a node with a different mission leaves the old mission's entry in Nodes,
-            // so IsAlreadyPicked may still report it.
+            // Re-picking a node drops the old mission's entry in Nodes where it still points here.
+            if (Missions.TryGetValue(node, out var old) && Nodes.TryGetValue(old.mission, out var oldNode) && oldNode == node)
+                Nodes.Remove(old.mission);
             Missions[node] = pick;
             Nodes[pick.mission] = node;
         }

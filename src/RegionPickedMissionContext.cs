@@ -173,7 +173,8 @@ namespace Rentetor.ValleLia.StrategicMap
             if (hasTooManySecondaries)
                 return true;
 
-            bool hasReachRewardLimit = GetPickedSecondaryRewardCount(rewardType, out int maxRewardCount) >= maxRewardCount;
+            // Without a reward type only the total cap applies.
+            bool hasReachRewardLimit = rewardType.IsNotNull() && GetPickedSecondaryRewardCount(rewardType, out int maxRewardCount) >= maxRewardCount;
             if (hasReachRewardLimit)
                 return true;
 
@@ -257,6 +258,7 @@ namespace Rentetor.ValleLia.StrategicMap
                             if(newMission.mission.IsNull())
                             {
                                 PickedMissions.Unpick(node);
+                                if (PickedNodes.Remove(node)) NodesToPick.Add(node);
                                 continue;
                             }
                             
@@ -298,6 +300,11 @@ namespace Rentetor.ValleLia.StrategicMap
                 return;
 
             pickedMissions.Unpick(node);
+            // Only nodes counted by PickMission or Reset are in PickedNodes.
+            if (PickedNodes.Remove(node) == false) return;
+
+            IncrementCount(mission, -1);
+            NodesToPick.Add(node);
         }
 
         public void LogPrependLine(string log)
@@ -382,7 +389,7 @@ namespace Rentetor.ValleLia.StrategicMap
             }
         }
 
-        private void IncrementCount(SPickedMission pick)
+        private void IncrementCount(SPickedMission pick, int amount = 1)
         {
             var mainRewards = MainRewardCount;
             var secondaryRewards = SecondaryRewardCount;
@@ -390,25 +397,25 @@ namespace Rentetor.ValleLia.StrategicMap
 
             var main = pick.mainReward.Safe();
             var secondary = pick.secondaryReward.Safe();
-            // Only the first main objective counts toward the objective quotas. Objectives must be
-            // non-empty, or indexing throws.
-            var objective = pick.mission.Objectives[0].Safe();
+            // Only the first main objective counts toward the objective quotas, and a mission
+            // without main objectives counts toward none.
+            var objective = pick.mission.Objectives.SafeGet(0).Safe();
 
             if (main.IsNotNull())
-                mainRewards.AddInt(main.RewardType, 1);
+                mainRewards.AddInt(main.RewardType, amount);
 
             if (secondary.IsNotNull())
             {
-                secondaryRewards.AddInt(secondary.RewardType, 1);
-                ++_allSecondaryCount;
+                secondaryRewards.AddInt(secondary.RewardType, amount);
+                _allSecondaryCount += amount;
             }
-            else ++_noSecondaryCount;
+            else _noSecondaryCount += amount;
 
             if(IsSpecificMission(pick.mission))
-                ++_specificCount;
+                _specificCount += amount;
 
             if (objective.IsNotNull())
-                objectiveCount.AddInt(objective.ObjectiveType, 1);
+                objectiveCount.AddInt(objective.ObjectiveType, amount);
         }
     }
 }

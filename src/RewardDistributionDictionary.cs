@@ -47,10 +47,9 @@ namespace Rentetor.ValleLia.StrategicMap {
         }
 
         public bool TryGetOverride(RegionSheet? sheet, out RewardDistribution distribution) {
+            if (!sheet.IsNull() && _regions.TryGetValue(sheet, out distribution)) return true;
             distribution = GetDefault();
-            // The default is written first so that distribution is set even when no override
-            // matches.
-            return !sheet.IsNull() && _regions.TryGetValue(sheet, out distribution);
+            return false;
         }
         public bool TryGetOverride(CampaignSheet? sheet, out RewardDistribution distribution) {
             if (!sheet.IsNull() && _campaigns.TryGetValue(sheet, out distribution)) return true;

@@ -45,6 +45,8 @@ namespace Rentetor.ValleLia.StrategicMap
                 if (!targetableNode.TryRandomPop(out StrategicMapNode selectedNode)) yield break;
 
                 MissionSheet boss = region.sheet.BossMission;
+                // Without a boss mission nothing is changed either.
+                if (boss.IsNull()) yield break;
 
                 // Every node loses ZoneNeighbour and its pick before the boss is set, leaving the
                 // chosen node as the only ZoneNeighbour.

@@ -182,10 +182,10 @@ namespace Rentetor.ValleLia.StrategicMap
         internal void Build(MapRegion region, NodeUI nodeUI)
         {
             UI = nodeUI;
-            nodeUI.Node = this;
             _nodeUi.Safe()?.SetInstance(this);
 
             if (nodeUI.IsNull()) return;
+            nodeUI.Node = this;
 
             // Writes the field directly so UpdateType runs even when the type is unchanged.
             _type = nodeUI.Type;
@@ -304,7 +304,7 @@ namespace Rentetor.ValleLia.StrategicMap
             _isNarrative.SafeSetValue(false);            
             Type = EStrategicNodeType.Standard;
             
-            _ui.ClearRegion();
+            _ui.Safe()?.ClearRegion();
 
             SetRewardIcons(default);
 

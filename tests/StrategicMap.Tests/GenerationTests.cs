@@ -135,9 +135,25 @@ public class GenerationTests
         Assert.False(picks.IsExcludeBySecondaryRewardsRules(M("siege"), gold));
         Pick(1, "convoy", "supplies", "gold");
         Assert.True(picks.IsExcludeBySecondaryRewardsRules(M("siege"), gold));  // Gold cap 1 reached
+        Assert.False(picks.IsExcludeBySecondaryRewardsRules(M("siege")));       // no type: total 1 < 2
         Assert.False(picks.IsExcludeBySecondaryRewardsRules(M("raid"), recruit));
         Pick(2, "raid", "gold", "recruit");
         Assert.True(picks.IsExcludeBySecondaryRewardsRules(M("siege"), recruit)); // total 2 reached, Recruit 1 < 2
+
+        // An unpick gives back its counts and its node.
+        picks.Unpick(context.PickedMissions, nodes[2]);
+        Assert.False(picks.IsExcludeBySecondaryRewardsRules(M("siege"), recruit));
+        Assert.Equal(1, picks.GetPickedMainRewardCount(gold, out _));
+        var open = new List<StrategicMapNode>();
+        picks.FillNodesToPick(open);
+        Assert.Contains(nodes[2], open);
+
+        // A sheet without main objectives loses its pick's main reward, and counts no objective.
+        var defend = M("hold").Objectives[0].ObjectiveType;
+        M("hold").Objectives.Clear();
+        picks.Reset(region, scene.Variants, distribution);
+        Assert.True(picks.TryGetPickedMission(nodes[0], out var hold) && hold.mainReward == null);
+        Assert.False(picks.TryGetObjectiveTypeCount(defend, out _));
     }
 
     [Fact]
@@ -154,6 +170,7 @@ public class GenerationTests
         picks.PickMission(scene.Variants, node, new SPickedMission(convoy));
         Assert.True(picks.IsExclude(night));
         Assert.True(picks.IsAlreadyPicked(convoy, out _));
+        Assert.False(picks.IsAlreadyPicked(raid, out _));
         undo.Undo();
         Assert.False(picks.IsExclude(night));
         Assert.False(picks.IsExclude(convoy));

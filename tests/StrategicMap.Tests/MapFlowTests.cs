@@ -70,6 +70,15 @@ namespace StrategicMap.Tests
             }
             Assert.True(scene.PlayerSign.gameObject.activeSelf);
             Assert.Equal(gate.transform.position, scene.PlayerSign.position);
+
+            // A node view missing from a region's list leaves its node without a view.
+            using var missing = CampaignScene.Load();
+            var views = new List<RegionUI>();
+            ((GameObject)CampaignScene.Get(missing, "_prefabs")).GetComponentsInChildren(true, views);
+            views[0].Nodes.Add(null);
+            missing.Start(7);
+            Assert.Equal(14, missing.Nodes().Count);
+            Assert.Null(missing.Nodes()[7].UI);
         }
 
         [Fact]

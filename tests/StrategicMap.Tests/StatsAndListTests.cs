@@ -81,6 +81,17 @@ namespace StrategicMap.Tests
             Assert.False(stats.TryGetStats(scene.Campaign, scene.Sheets["raid"], Ctx(5), out _));
             Assert.Equal(12, stats.GetSimulationCount(scene.Campaign));
 
+            // Loaded from disk, the index is not serialized: the next run rebuilds it.
+            var loaded = ((System.Collections.IDictionary)CampaignScene.Get(stats, "_stats"))[scene.Campaign];
+            CampaignScene.Set(loaded, "_missionStat", null);
+            Run(2, 30);
+            Check();
+            // A pick whose sheet is gone counts its seed and indexes no mission.
+            var spawn = scene.Factory.Compute(Ctx(2), regions, 31);
+            Object.Destroy(spawn.PickedMissions.GetPickedMissions().First().Value.mission);
+            stats.Populate(scene.Campaign, spawn);
+            Assert.Equal(14, stats.GetSimulationCount(scene.Campaign));
+
             stats.Clear(scene.Campaign);
             Assert.Equal(0, stats.GetSimulationCount(scene.Campaign));
             Assert.False(stats.TryGetStats(scene.Campaign, scene.Sheets["legend"], Ctx(0), out _));

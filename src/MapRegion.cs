@@ -203,7 +203,7 @@ namespace Rentetor.ValleLia.StrategicMap
                 !this.TryGetNodeOfType(EStrategicNodeType.Boss, out var thisExit, false) ||
                 !nextRegion.TryGetNodeOfType(EStrategicNodeType.EntryPoint, out var nextEntry)) return false;
 
-            // Setup neightbourhood in the direction of the next region
+            // Setup neighbourhood in the direction of the next region
             nextEntry.SetNeighbour(true, thisExit);
             return true;
         }

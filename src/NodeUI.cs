@@ -366,11 +366,11 @@ namespace Rentetor.ValleLia.StrategicMap
         /// Current.
         /// </summary>
         private static readonly SPathRule IsNewPathRule = new SPathRule(EStrategicNodeState.Current, EStrategicNodeState.Visited);
-        private static readonly SPathRule IsAvailabledRule = new SPathRule(EStrategicNodeState.Visited);
+        private static readonly SPathRule IsAvailableRule = new SPathRule(EStrategicNodeState.Visited);
         /// <summary>
         /// One end is Current and the other has not been visited yet.
         /// </summary>
-        private static readonly SPathRule IsNewAvailabledRule = new SPathRule(EStrategicNodeState.Current, SNodeStateRule.Exclusion(EStrategicNodeState.Visited));
+        private static readonly SPathRule IsNewAvailableRule = new SPathRule(EStrategicNodeState.Current, SNodeStateRule.Exclusion(EStrategicNodeState.Visited));
 
         ////////////////////////////////////////////////////////////////////////
         // FIELDS
@@ -461,10 +461,10 @@ namespace Rentetor.ValleLia.StrategicMap
             bool isNewUsed = isUsed && IsNewPathRule.Match(this);
             _isNewUsed.SafeSetValue( isNewUsed );
 
-            bool isAvailable = IsAvailabledRule.Match(this);
+            bool isAvailable = IsAvailableRule.Match(this);
             _isAvailable.SafeSetValue( isAvailable );
 
-            bool isNewAvailable = isAvailable && IsNewAvailabledRule.Match(this);
+            bool isNewAvailable = isAvailable && IsNewAvailableRule.Match(this);
             _isNewAvailable.SafeSetValue( isNewAvailable );
         }
 
@@ -772,7 +772,7 @@ namespace Rentetor.ValleLia.StrategicMap
             }
         }
 
-        private bool TryGetpath(NodeUI node, NodeUI next, out PathUI path)
+        private bool TryGetPath(NodeUI node, NodeUI next, out PathUI path)
         {
             foreach(var p in _paths)
             {

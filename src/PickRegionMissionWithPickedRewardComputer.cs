@@ -222,7 +222,7 @@ namespace Rentetor.ValleLia.StrategicMap {
             .AppendLine($"All Secondary <= max :\t{pickedAllFreeCount}<={maxPickedSecondary}")
             .AppendLine($"No Secondary <= max :\t{pickedNoFreeCount}<={maxPickedNoSecondary}");
 
-            //Succeded Node
+            //Succeeded Node
             context.FillPickedNodes(pickedNodes);
             if (!pickedNodes.IsNullOrEmpty()) {
                 builder.AppendLine($"<color=green>Succeded</color> Nodes[<color=green>{pickedNodes.Count}</color>]");

@@ -24,13 +24,13 @@ namespace Rentetor.ValleLia.StrategicMap
 
         private Dictionary<MissionRewardType, int> MainRewardCount => _mainRewardCount ??= new Dictionary<MissionRewardType, int>();
         private Dictionary<MissionObjectiveType, int> MainObjectiveCount => _mainObjectiveCount ??= new Dictionary<MissionObjectiveType, int>();
-        private Dictionary<MissionRewardType, int> SecondaryRewardCount => _secondarayRewardCount ??= new Dictionary<MissionRewardType, int>();
+        private Dictionary<MissionRewardType, int> SecondaryRewardCount => _secondaryRewardCount ??= new Dictionary<MissionRewardType, int>();
         private List<StrategicMapNode> NodesToPick => _nodesToPick ??= new List<StrategicMapNode>();
         private HashSet<StrategicMapNode> PickedNodes => _pickedNodes ??= new HashSet<StrategicMapNode>();
 
         private Dictionary<MissionRewardType, int> _mainRewardCount;
         private Dictionary<MissionObjectiveType, int> _mainObjectiveCount;
-        private Dictionary<MissionRewardType, int> _secondarayRewardCount;
+        private Dictionary<MissionRewardType, int> _secondaryRewardCount;
 
         private List<StrategicMapNode> _nodesToPick;
         private HashSet<StrategicMapNode> _pickedNodes;
@@ -231,12 +231,12 @@ namespace Rentetor.ValleLia.StrategicMap
             else
                 _specificPickedCount = 0;
 
-            var rewarddDistributionContext = context.GetOrCreateContext<RegionRewardDistributionContext>();
+            var rewardDistributionContext = context.GetOrCreateContext<RegionRewardDistributionContext>();
 
             _allSecondaryCount = 0;
-            _allSecondaryMax = rewarddDistributionContext.MaxSecondaryCount;
+            _allSecondaryMax = rewardDistributionContext.MaxSecondaryCount;
             // The null key holds the quota for picks that have no secondary reward.
-            _noSecondaryPickedCount = rewarddDistributionContext.Secondary[null];
+            _noSecondaryPickedCount = rewardDistributionContext.Secondary[null];
 
             context.FillPickedNodes(PickedNodes, EStrategicNodeType.Standard);
             context.FillNotPickedNodes(NodesToPick, EStrategicNodeType.Standard);

@@ -23,7 +23,7 @@ namespace Rentetor.ValleLia.StrategicMap
         protected override IEnumerator GetRun()
         {
             using (_ = PoolableList<StrategicMapNode>.Pool(out var nodes))
-            using (_ = PoolableList<StrategicMapNode>.Pool(out var neightbourgs))
+            using (_ = PoolableList<StrategicMapNode>.Pool(out var neighbours))
             using (_ = PoolableList<StrategicMapNode>.Pool(out var regionNodes))
             using (_ = PoolableList<StrategicMapNode>.Pool(out var targetableNode))
             {
@@ -56,10 +56,10 @@ namespace Rentetor.ValleLia.StrategicMap
                     regionNode.ClearPickedMission();
                 }
 
-                // neightbourgs is never filled in this method, so this loop does not run.
-                foreach (var nodeNeightbourg in neightbourgs)
+                // neighbours is never filled in this method, so this loop does not run.
+                foreach (var neighbour in neighbours)
                 {
-                    nodeNeightbourg.SetState(EStrategicNodeState.Targetted, true);
+                    neighbour.SetState(EStrategicNodeState.Targetted, true);
                 }
 
                 selectedNode.SetBossPickedMission(new SPickedMission()

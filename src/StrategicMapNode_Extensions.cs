@@ -42,11 +42,11 @@ namespace Rentetor.ValleLia.StrategicMap
             AppendReward(sb, secondaryReward, separator);
             return sb.ToString();
 
-            static void AppendReward(StringBuilder sb, MissionReward rewward, char separator)
+            static void AppendReward(StringBuilder sb, MissionReward reward, char separator)
             {
-                if (rewward.IsNull()) return;
+                if (reward.IsNull()) return;
                 sb.Append(separator);
-                sb.Append(rewward.ToString());
+                sb.Append(reward.ToString());
             }
         }
 

@@ -28,9 +28,9 @@ namespace Rentetor.ValleLia.StrategicMap
 			using (PoolableList<WaitForRentetorCoroutine>.Pool(out var coroutines))
 			{
 				_preview.ignoreParentGroups = true;
-				foreach (var to in _toHide)
+				foreach (var canvasFade in _toHide)
 				{
-					coroutines.Add(to.FadeRoutine(false).StartCoroutine());
+					coroutines.Add(canvasFade.FadeRoutine(false).StartCoroutine());
 				}
 
 				RectTransform preview = _missionPreviewRect.SafeGetOrDefault();
@@ -41,25 +41,25 @@ namespace Rentetor.ValleLia.StrategicMap
 				_missionPreviewFullScreen.TryGetWorldRect(out var fullScreenRect);
 				Rect previewCurrentRect = preview.GetWorldRect();
 				Rect previewMaskCurrentRect = previewMask.GetWorldRect();
-				Rect previewMaskTargetRect = (_controller.SelectedNode?.Rect.GetWorldRect() ?? previewCurrentRect).SetSize(Vector2.zero, new Vector2(0.5f, 0.5f));
+				Rect previewTargetRect = (_controller.SelectedNode?.Rect.GetWorldRect() ?? previewCurrentRect).SetSize(Vector2.zero, new Vector2(0.5f, 0.5f));
 
 				foreach (var time in _scaleAnimDuration.LerpDuration(false))
 				{
 					previewMask.ApplyWorldRect(previewMaskCurrentRect.Lerp(fullScreenRect, time));
-					preview.ApplyWorldRect(previewCurrentRect.Lerp(previewMaskTargetRect, time));
+					preview.ApplyWorldRect(previewCurrentRect.Lerp(previewTargetRect, time));
 					yield return null;
 				}
 
 				// The end rects are applied again after the loop so the final state is exact
 				// whatever the last lerp time was.
 				previewMask.ApplyWorldRect(fullScreenRect);
-				preview.ApplyWorldRect(previewMaskTargetRect);
+				preview.ApplyWorldRect(previewTargetRect);
 
 				// The shown canvases only start fading in once the scale animation is over, while
 				// the hidden ones fade from the start.
-				foreach (var to in _toShow)
+				foreach (var canvasFade in _toShow)
 				{
-					coroutines.Add(to.FadeRoutine(true).StartCoroutine());
+					coroutines.Add(canvasFade.FadeRoutine(true).StartCoroutine());
 				}
 
 				yield return CoroutineHelper.WaitForRoutines(coroutines);

@@ -144,15 +144,15 @@ namespace Rentetor.ValleLia.StrategicMap
         
         public void FillRegions(List<MapRegion> regions, bool includeInactive = false)
         {
-            using (PoolableList<MapRegion>.Pool(out List<MapRegion> reg))
+            using (PoolableList<MapRegion>.Pool(out List<MapRegion> allRegions))
             {
-            	_regionSelector.FillRegions(reg);
+            	_regionSelector.FillRegions(allRegions);
             	
-            	foreach (MapRegion r in reg)
+            	foreach (MapRegion region in allRegions)
             	{
-            	    if (includeInactive || r.SafeGetGameobjectActiveSelf())
+            	    if (includeInactive || region.SafeGetGameobjectActiveSelf())
             	    {
-            		    regions.Add(r);
+            		    regions.Add(region);
             	    }
             	}
             }
@@ -160,15 +160,15 @@ namespace Rentetor.ValleLia.StrategicMap
         
         public void FillNodes(List<StrategicMapNode> nodes, bool includeInactive = false)
         {
-            using (PoolableList<MapRegion>.Pool(out List<MapRegion> reg))
+            using (PoolableList<MapRegion>.Pool(out List<MapRegion> allRegions))
             {
-            	_regionSelector.FillRegions(reg);
+            	_regionSelector.FillRegions(allRegions);
             	
-            	foreach (MapRegion r in reg)
+            	foreach (MapRegion region in allRegions)
             	{
-            	    if (includeInactive || r.SafeGetGameobjectActiveSelf())
+            	    if (includeInactive || region.SafeGetGameobjectActiveSelf())
             	    {
-            		    FillRegionNodes(nodes, r, includeInactive);
+            		    FillRegionNodes(nodes, region, includeInactive);
             	    }
             	}
             }
@@ -189,14 +189,14 @@ namespace Rentetor.ValleLia.StrategicMap
         /// </summary>
         public bool TryGetRegionIndex(StrategicMapNode node, out MapRegion region, out int index)
         {
-            using (PoolableList<MapRegion>.Pool(out List<MapRegion> reg))
+            using (PoolableList<MapRegion>.Pool(out List<MapRegion> allRegions))
             {
-            	_regionSelector.FillRegions(reg);
+            	_regionSelector.FillRegions(allRegions);
             	
-            	int count = reg.Count;
+            	int count = allRegions.Count;
             	for (int i = 0; i < count; i++)
             	{
-            	    region = reg.SafeGetWithDefault(i);
+            	    region = allRegions.SafeGetWithDefault(i);
             	    using (PoolableList<StrategicMapNode>.Pool(out List<StrategicMapNode> nodes))
             	    {
             	        FillRegionNodes(nodes, region, false);

@@ -112,18 +112,18 @@ namespace Rentetor.ValleLia.StrategicMap
 			Random.Clear();
 			LogContext.Clear();
 
-			foreach (var regionContext in RegionContexts)
+			foreach (var pair in RegionContexts)
 			{
-				var region = regionContext.Value;
-				using (region.PoolContexts(out List<ISpawnReset<RegionMissionSpawnContext>> contexts))
+				var regionContext = pair.Value;
+				using (regionContext.PoolContexts(out List<ISpawnReset<RegionMissionSpawnContext>> contexts))
 				{
 					foreach (var context in contexts)
 					{
-						context.Reset(region);
+						context.Reset(regionContext);
 					}
 				}
 
-				using (region.PoolContexts(out List<ISpawnReset<MissionSpawnContext>> missionContexts))
+				using (regionContext.PoolContexts(out List<ISpawnReset<MissionSpawnContext>> missionContexts))
 				{
 					foreach (var context in missionContexts)
 					{

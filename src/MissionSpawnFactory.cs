@@ -51,9 +51,9 @@ namespace Rentetor.ValleLia.StrategicMap
 		{
 			var ctx = Context;
 			using var _ = ctx.LogContext.GetScope();
-			using var _2 = new RandomScope(seed);
+			using var randomScope = new RandomScope(seed);
 			ctx.Reset(simulContext, regions);
-			ctx.Random.SetSeed(_2);
+			ctx.Random.SetSeed(randomScope);
 
 			// Computers run in array order; later steps see earlier results.
 			for (int i = 0; i < _computers.Length; i++)
@@ -69,9 +69,9 @@ namespace Rentetor.ValleLia.StrategicMap
 		{
 			var ctx = Context;
 			using var _ = ctx.LogContext.GetScope();
-			using var _2 = new RandomScope(seed);
+			using var randomScope = new RandomScope(seed);
 			ctx.Reset(regions);
-			ctx.Random.SetSeed(_2);
+			ctx.Random.SetSeed(randomScope);
 
 			for (int i = 0; i < _computers.Length; i++)
 			{

@@ -31,13 +31,13 @@ namespace Rentetor.ValleLia.StrategicMap
         /// </summary>
         protected override IEnumerator GetRun()
         {
-            using (PoolableList<WaitForRentetorCoroutine>.Pool(out List<WaitForRentetorCoroutine> wfcs))
+            using (PoolableList<WaitForRentetorCoroutine>.Pool(out List<WaitForRentetorCoroutine> routines))
             {
                 RectTransform preview = _missionPreviewRect.SafeGetOrDefault();
                 RectTransform maskPreview = _missionPreviewMaskRect.SafeGetOrDefault();
                 foreach (CanvasFade canvasFade in _toHide)
                 {
-                    CoroutineHelper.StartAndAddRoutine(canvasFade.FadeRoutine(false), wfcs);
+                    CoroutineHelper.StartAndAddRoutine(canvasFade.FadeRoutine(false), routines);
                 }
             
                 // Lets the preview ignore the parent groups that are fading out, so it stays
@@ -72,10 +72,10 @@ namespace Rentetor.ValleLia.StrategicMap
                 
                 foreach (CanvasFade canvasFade in _toShow)
                 {
-                    CoroutineHelper.StartAndAddRoutine(canvasFade.FadeRoutine(true), wfcs);
+                    CoroutineHelper.StartAndAddRoutine(canvasFade.FadeRoutine(true), routines);
                 }
                 // Waits for both the hide and show fades before putting parent group control back.
-                yield return CoroutineHelper.WaitForRoutines(wfcs);
+                yield return CoroutineHelper.WaitForRoutines(routines);
             
                 _preview.ignoreParentGroups = false;
             }

@@ -76,7 +76,7 @@ namespace Rentetor.ValleLia.StrategicMap {
                 // already at its quota is skipped.
                 if (pickedContext.GetPickedMainRewardCount(rewardType, out int needMainRewardCount) >= needMainRewardCount) continue;
 
-                using var nodePicked = PoolableList<StrategicMapNode>.Pool(out var nodes);
+                using var nodesScope = PoolableList<StrategicMapNode>.Pool(out var nodes);
                 regionSpawnContext.PickedMissionContext.FillNodesToPick(nodes);
 
                 while (!nodes.IsNullOrEmpty()) {
@@ -107,7 +107,7 @@ namespace Rentetor.ValleLia.StrategicMap {
 
         private bool TryPickOneMission(RegionPickedMissionContext pickedContext, StrategicMapNode node, MissionRewardType mainRewardType, out SPickedMission pickedMission) {
             pickedMission = default;
-            using var missionPicked = PoolableList<MissionSheet>.Pool(out var missions);
+            using var missionsScope = PoolableList<MissionSheet>.Pool(out var missions);
             using var _ = PoolableList<SPickedMission>.Pool(out var validMissions);
             if (pickedContext.TryGetMissionPool(node, mainRewardType, out MissionPool rewardPool))
                 rewardPool.FillMissions(missions);
@@ -133,7 +133,7 @@ namespace Rentetor.ValleLia.StrategicMap {
                 if (!mission.TryGetRewardOfType(mainRewardType, out MissionReward mainReward)) continue;
                 // With ForbidSameRewards, a main reward type that has already been given out as a
                 // secondary reward cannot be used as a main reward again.
-                if (context.Sheet.ForbidSameRewards && context.GetPickedSecondaryRewardCount(mainRewardType, out int pickedMainRewardCount) > 0) continue;
+                if (context.Sheet.ForbidSameRewards && context.GetPickedSecondaryRewardCount(mainRewardType, out _) > 0) continue;
 
                 if (context.Sheet.TryGetRestrictedObjectives(mission, out var restrictedObjectives)) {
                     int restrictedObjectivesCount = 0;

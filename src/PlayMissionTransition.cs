@@ -78,10 +78,10 @@ namespace Rentetor.ValleLia.StrategicMap
                 Rect missionPreviewSource = missionPreviewRect.GetWorldRect();
                 Rect maskPreviewSource = missionPreviewMaskRect.GetWorldRect();
 
-                foreach (float duration in _scaleAnimDuration.LerpDuration(false))
+                foreach (float time in _scaleAnimDuration.LerpDuration(false))
                 {
-                    missionPreviewMaskRect.ApplyWorldRect(maskPreviewSource.Lerp(missionPreviewTarget, duration));
-                    missionPreviewRect.ApplyWorldRect(missionPreviewSource.Lerp(missionPreviewTarget, duration));
+                    missionPreviewMaskRect.ApplyWorldRect(maskPreviewSource.Lerp(missionPreviewTarget, time));
+                    missionPreviewRect.ApplyWorldRect(missionPreviewSource.Lerp(missionPreviewTarget, time));
                     yield return null;
                 }
                 // The target rect is applied again after the loop so the preview ends exactly full

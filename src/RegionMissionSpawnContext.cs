@@ -134,14 +134,14 @@ namespace Rentetor.ValleLia.StrategicMap
 			var pickedMissions = Context.PickedMissions;
 			foreach (var node in Nodes)
 			{
-				var sType = GetNodeType(node);
+				var nodeType = GetNodeType(node);
 
-				if (sType != type)
+				if (nodeType != type)
 				{
 					continue;
 				}
 
-				if (!pickedMissions.TryGetPickedMission(node, out var sPick))
+				if (!pickedMissions.TryGetPickedMission(node, out _))
 				{
 					nodes.Add(node);
 				}
@@ -153,7 +153,7 @@ namespace Rentetor.ValleLia.StrategicMap
 			var pickedMissions = Context.PickedMissions;
 			foreach (var node in Nodes)
 			{
-				if (pickedMissions.TryGetPickedMission(node, out var sPick))
+				if (pickedMissions.TryGetPickedMission(node, out _))
 				{
 					nodes.Add(node);
 				}
@@ -165,14 +165,14 @@ namespace Rentetor.ValleLia.StrategicMap
 			var pickedMissions = Context.PickedMissions;
 			foreach (var node in Nodes)
 			{
-				var sType = GetNodeType(node);
+				var nodeType = GetNodeType(node);
 
-				if (sType != type)
+				if (nodeType != type)
 				{
 					continue;
 				}
 
-				if (pickedMissions.TryGetPickedMission(node, out var sPick))
+				if (pickedMissions.TryGetPickedMission(node, out _))
 				{
 					nodes.Add(node);
 				}
@@ -219,14 +219,14 @@ namespace Rentetor.ValleLia.StrategicMap
 
 			value = new T();
 
-			if (value is ISpawnReset<RegionMissionSpawnContext> v1)
+			if (value is ISpawnReset<RegionMissionSpawnContext> regionReset)
 			{
-				v1.Reset(this);
+				regionReset.Reset(this);
 			}
 
-			if (value is ISpawnReset<MissionSpawnContext> v2)
+			if (value is ISpawnReset<MissionSpawnContext> missionReset)
 			{
-				v2.Reset(Context);
+				missionReset.Reset(Context);
 			}
 
 			Contexts.Add(value);

@@ -78,7 +78,7 @@ namespace Rentetor.ValleLia.StrategicMap
             var region = this.Sheet;
             if (region.IsNull())
             {
-                missionsCount = _specificPickedCount = 0;
+                missionsCount = _specificNeededCount = 0;
                 pool = null;
                 return false;
             }
@@ -88,11 +88,11 @@ namespace Rentetor.ValleLia.StrategicMap
             
             if (region.TryGetSpecificMissionsPool(ref range, ref pool) == false)
             {
-                missionsCount = _specificPickedCount = 0;
+                missionsCount = _specificNeededCount = 0;
                 return false;
             }
 
-            missionsCount = _specificPickedCount;
+            missionsCount = _specificNeededCount;
             return missionsCount > 0;
         }
 
@@ -112,9 +112,8 @@ namespace Rentetor.ValleLia.StrategicMap
 
         public bool TryGetObjectiveTypeCount(MissionObjectiveType objectiveType, out int count)
         {
-            if (MainObjectiveCount.TryGetValue(objectiveType, out int c))
+            if (MainObjectiveCount.TryGetValue(objectiveType, out count))
             {
-                count = c;
                 return true;
             }
 
@@ -124,7 +123,7 @@ namespace Rentetor.ValleLia.StrategicMap
 
         public int GetPickedSpecificCount(out int totalNeeded)
         {
-            totalNeeded = _specificPickedCount;
+            totalNeeded = _specificNeededCount;
             return _specificCount;
         }
 
@@ -135,7 +134,7 @@ namespace Rentetor.ValleLia.StrategicMap
         private int _allSecondaryMax = -1;
         public int GetPickedNoSecondaryCount(out int max)
         {
-            max = _noSecondaryPickedCount;
+            max = _noSecondaryMax;
             return _noSecondaryCount;
         }
 
@@ -145,8 +144,8 @@ namespace Rentetor.ValleLia.StrategicMap
             return _allSecondaryCount;
         }
 
-        private int _noSecondaryPickedCount = -1;
-        private int _specificPickedCount = -1;
+        private int _noSecondaryMax = -1;
+        private int _specificNeededCount = -1;
 
         public bool StillNotPickedNode() => NodesToPick.IsNullOrEmpty() == false;
 
@@ -206,8 +205,8 @@ namespace Rentetor.ValleLia.StrategicMap
             _specificCount = 0;
             _noSecondaryCount = 0;
             _allSecondaryMax = -1;
-            _specificPickedCount = -1;
-            _noSecondaryPickedCount = -1;
+            _specificNeededCount = -1;
+            _noSecondaryMax = -1;
         }
 
         /// <summary>
@@ -224,19 +223,19 @@ namespace Rentetor.ValleLia.StrategicMap
             _variantTable = variantTable;
             _distribution = distribution;
             RegionSheet sheet = Sheet;
-            IntRange specificPickedCount = default;
+            IntRange specificCountRange = default;
             MissionPool pool = default;
-            if (sheet.TryGetSpecificMissionsPool(ref specificPickedCount, ref pool))
-                _specificPickedCount = Random.RandomRange(specificPickedCount);
+            if (sheet.TryGetSpecificMissionsPool(ref specificCountRange, ref pool))
+                _specificNeededCount = Random.RandomRange(specificCountRange);
             else
-                _specificPickedCount = 0;
+                _specificNeededCount = 0;
 
             var rewardDistributionContext = context.GetOrCreateContext<RegionRewardDistributionContext>();
 
             _allSecondaryCount = 0;
             _allSecondaryMax = rewardDistributionContext.MaxSecondaryCount;
             // The null key holds the quota for picks that have no secondary reward.
-            _noSecondaryPickedCount = rewardDistributionContext.Secondary[null];
+            _noSecondaryMax = rewardDistributionContext.Secondary[null];
 
             context.FillPickedNodes(PickedNodes, EStrategicNodeType.Standard);
             context.FillNotPickedNodes(NodesToPick, EStrategicNodeType.Standard);

@@ -84,14 +84,14 @@ namespace Rentetor.ValleLia.StrategicMap {
             if (!TryGetDistribution(regionContext, table, out distribution)) return;
 
             int remaining = total;
-            foreach (IPair<MissionRewardType, IntRange> freeDistributionRange in distribution.GetRewardRanges()) {
+            foreach (IPair<MissionRewardType, IntRange> rewardRange in distribution.GetRewardRanges()) {
                 // Each range is clamped to what is left, so the counts never add up to more than
                 // the total; with a total of 5 and ranges 2–4 then 3–6, a first roll of 4 clamps
                 // the second range to 1.
-                IntRange range = freeDistributionRange.Value.Clamp(0, remaining);
-                int rng = context.Random.RandomRange(range);
-                remaining -= rng;
-                mainContext[freeDistributionRange.Key] = rng;
+                IntRange range = rewardRange.Value.Clamp(0, remaining);
+                int count = context.Random.RandomRange(range);
+                remaining -= count;
+                mainContext[rewardRange.Key] = count;
                 // Reward types after the budget runs out keep whatever value they had before,
                 // because the loop stops and never writes them.
                 if (remaining <= 0) break;

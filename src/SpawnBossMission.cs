@@ -25,7 +25,7 @@ namespace Rentetor.ValleLia.StrategicMap
             using (_ = PoolableList<StrategicMapNode>.Pool(out var nodes))
             using (_ = PoolableList<StrategicMapNode>.Pool(out var neighbours))
             using (_ = PoolableList<StrategicMapNode>.Pool(out var regionNodes))
-            using (_ = PoolableList<StrategicMapNode>.Pool(out var targetableNode))
+            using (_ = PoolableList<StrategicMapNode>.Pool(out var targetableNodes))
             {
                 _missions.FillNodes(nodes);
                 // Stops without changes when there is no current node or the node belongs to no
@@ -36,13 +36,13 @@ namespace Rentetor.ValleLia.StrategicMap
                 region.FillNodes(regionNodes);
                 foreach (StrategicMapNode regionNode in regionNodes)
                 {
-                    if (regionNode.HasState(EStrategicNodeState.ZoneNeighbour)) targetableNode.Add(regionNode);
+                    if (regionNode.HasState(EStrategicNodeState.ZoneNeighbour)) targetableNodes.Add(regionNode);
                 }
                 // Seeding with the current node's seed makes the chosen boss node the same for the
                 // same node on every run.
-                using var _1 = new RandomScope(currentNode.Seed);
+                using var randomScope = new RandomScope(currentNode.Seed);
                 // With no ZoneNeighbour node in the region nothing is changed.
-                if (!targetableNode.TryRandomPop(out StrategicMapNode selectedNode)) yield break;
+                if (!targetableNodes.TryRandomPop(out StrategicMapNode selectedNode)) yield break;
 
                 MissionSheet boss = region.sheet.BossMission;
                 // Without a boss mission nothing is changed either.

@@ -229,17 +229,17 @@ namespace Rentetor.ValleLia.StrategicMap
             transform.SetPosition(UI.Pivot.position);
         }
 
-        internal void SetNeighbour(bool toggle, StrategicMapNode n)
+        internal void SetNeighbour(bool toggle, StrategicMapNode neighbour)
         {
             if (toggle)
             {
-                Neighbours.AddNotNullNoDuplicate(n);
-                n.Neighbours.AddNotNullNoDuplicate(this);
+                Neighbours.AddNotNullNoDuplicate(neighbour);
+                neighbour.Neighbours.AddNotNullNoDuplicate(this);
             }
             else
             {
-                Neighbours.Remove(n);
-                n.Neighbours.Remove(this);
+                Neighbours.Remove(neighbour);
+                neighbour.Neighbours.Remove(this);
             }
             
             CallUpdateCallback();

@@ -13,7 +13,7 @@ namespace Rentetor.ValleLia.Missions
 		/// </summary>
 		public bool TryFill(MissionSheet sheet, HashSet<MissionSheet> variants)
 		{
-			bool check = false;
+			bool matched = false;
 
 			foreach (var tag in _tags)
 			{
@@ -22,11 +22,11 @@ namespace Rentetor.ValleLia.Missions
 					continue;
 				}
 
-				check = true;
+				matched = true;
 				tag.Fill(variants);
 			}
 
-			return check;
+			return matched;
 		}
 	}
 }

@@ -45,8 +45,7 @@ namespace Rentetor.ValleLia.StrategicMap
 				// The outgoing skybox is kept while the new one blends in, and cleared once all
 				// routines finish.
 				_previousSkybox.SafeSetValue(_skybox.SafeGetValue());
-				var skybox = selectedRegion.Skybox;
-				_skybox.SafeSetValue(skybox);
+				_skybox.SafeSetValue(selectedRegion.Skybox);
 
 				foreach (var rect in _rects)
 				{

@@ -58,8 +58,7 @@ namespace Rentetor.ValleLia.StrategicMap
 			// Computers run in array order; later steps see earlier results.
 			for (int i = 0; i < _computers.Length; i++)
 			{
-				var computer = _computers[i];
-				computer.Apply(ctx);
+				_computers[i].Apply(ctx);
 			}
 
 			return ctx;
@@ -75,8 +74,7 @@ namespace Rentetor.ValleLia.StrategicMap
 
 			for (int i = 0; i < _computers.Length; i++)
 			{
-				var computer = _computers[i];
-				computer.Apply(ctx);
+				_computers[i].Apply(ctx);
 			}
 
 			return ctx;

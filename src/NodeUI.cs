@@ -630,9 +630,6 @@ namespace Rentetor.ValleLia.StrategicMap
 
         public void SetVisited(bool visited)
         {
-            // This value is never used; only the Visited flag changes.
-            float value = visited ? 0 : 1;
-
             Visited = visited;
         }
 

@@ -172,26 +172,22 @@ namespace Rentetor.ValleLia.StrategicMap
             {
                 if(mission.mainReward == rewardToOverride)
                 {
-                    var pickedMission = new SPickedMission
+                    this.Missions[node] = new SPickedMission
                     {
                         mission = mission.mission,
                         mainReward = overrideValue,
                         secondaryReward = mission.secondaryReward
                     };
-
-                    this.Missions[node] = pickedMission;
                 }
 
                 if(mission.secondaryReward == rewardToOverride)
                 {
-                    var pickedMission = new SPickedMission
+                    this.Missions[node] = new SPickedMission
                     {
                         mission = mission.mission,
                         mainReward = this.Missions[node].mainReward,
                         secondaryReward = overrideValue
                     };
-
-                    this.Missions[node] = pickedMission;
                 }
             }
         }
@@ -209,14 +205,12 @@ namespace Rentetor.ValleLia.StrategicMap
                 if(mission.mainReward.IsNotNull() && mission.mainReward.RewardType == type &&
                     mission.secondaryReward.IsNotNull() && mission.secondaryReward.RewardType == type)
                 {
-                    var pickedMission = new SPickedMission
+                    this.Missions[pair.Key] = new SPickedMission
                     {
                         mission = pair.Value.mission,
                         mainReward = pair.Value.mainReward,
                         secondaryReward = secondary
                     };
-
-                    this.Missions[pair.Key] = pickedMission;
                 }
             }
         }

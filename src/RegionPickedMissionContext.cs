@@ -390,10 +390,6 @@ namespace Rentetor.ValleLia.StrategicMap
 
         private void IncrementCount(SPickedMission pick, int amount = 1)
         {
-            var mainRewards = MainRewardCount;
-            var secondaryRewards = SecondaryRewardCount;
-            var objectiveCount = MainObjectiveCount;
-
             var main = pick.mainReward.Safe();
             var secondary = pick.secondaryReward.Safe();
             // Only the first main objective counts toward the objective quotas, and a mission
@@ -401,11 +397,11 @@ namespace Rentetor.ValleLia.StrategicMap
             var objective = pick.mission.Objectives.SafeGet(0).Safe();
 
             if (main.IsNotNull())
-                mainRewards.AddInt(main.RewardType, amount);
+                MainRewardCount.AddInt(main.RewardType, amount);
 
             if (secondary.IsNotNull())
             {
-                secondaryRewards.AddInt(secondary.RewardType, amount);
+                SecondaryRewardCount.AddInt(secondary.RewardType, amount);
                 _allSecondaryCount += amount;
             }
             else _noSecondaryCount += amount;
@@ -414,7 +410,7 @@ namespace Rentetor.ValleLia.StrategicMap
                 _specificCount += amount;
 
             if (objective.IsNotNull())
-                objectiveCount.AddInt(objective.ObjectiveType, amount);
+                MainObjectiveCount.AddInt(objective.ObjectiveType, amount);
         }
     }
 }

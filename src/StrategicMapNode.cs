@@ -216,8 +216,7 @@ namespace Rentetor.ValleLia.StrategicMap
         
         private void UpdateType()
         {
-            var isBoss = Type == EStrategicNodeType.Boss;
-            _isBoss.SafeSetValue(isBoss);
+            _isBoss.SafeSetValue(Type == EStrategicNodeType.Boss);
             _isEntry.SafeSetValue(Type == EStrategicNodeType.EntryPoint);
             
             CallUpdateCallback();
@@ -469,11 +468,10 @@ namespace Rentetor.ValleLia.StrategicMap
         {
             get
             {
-                var config = _config;
-                return !config.MainRewards.IsNullOrEmpty()
-                       || config.DefaultMissionPool.IsNotNull()
-                       || config.OverrideMission.IsNotNull()
-                       || config.OverrideMissionPool.IsNotNull();
+                return !_config.MainRewards.IsNullOrEmpty()
+                       || _config.DefaultMissionPool.IsNotNull()
+                       || _config.OverrideMission.IsNotNull()
+                       || _config.OverrideMissionPool.IsNotNull();
             }
         }
         

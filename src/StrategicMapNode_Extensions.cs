@@ -184,8 +184,7 @@ namespace Rentetor.ValleLia.StrategicMap
         {
             if (node.IsNull()) return false;
 
-            bool match = _type.Match(node) && _state.Match(node);
-            return match;
+            return _type.Match(node) && _state.Match(node);
         }
 
         public static implicit operator SNodeRule(EStrategicNodeState state) => new SNodeRule(state);

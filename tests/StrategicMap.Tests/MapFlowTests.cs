@@ -11,7 +11,7 @@ using S = Rentetor.ValleLia.StrategicMap.EStrategicNodeState;
 
 namespace StrategicMap.Tests
 {
-    /// <summary>Issue 6: the example builds the map, takes a pick and travels.</summary>
+    /// <summary>The example builds the map, takes a pick and travels.</summary>
     public class MapFlowTests
     {
         internal static void Run(CampaignScene scene, string inputs)

@@ -11,7 +11,7 @@ using S = Rentetor.ValleLia.StrategicMap.EStrategicNodeState;
 
 namespace StrategicMap.Tests
 {
-    /// <summary>Issue 7: StrategicMapContext is the map's save data.</summary>
+    /// <summary>StrategicMapContext is the map's save data.</summary>
     public class SaveTests
     {
         private const string ToMill = "region North frames node North-Mill frames play frames back frames";

@@ -492,11 +492,11 @@ namespace StrategicMap.Example
             return transition;
         }
 
-        private static object Anim<T>(string id, bool sequencial, float delay)
+        private static object Anim<T>(string id, bool sequential, float delay)
         {
             object anim = new PlayStrategicMapItemTransition<T>.SAnimConfig();
             Set(anim, "_animationId", new StringValueRef(id));
-            Set(anim, "_sequencial", new BoolValueRef(sequencial));
+            Set(anim, "_sequencial", new BoolValueRef(sequential));
             Set(anim, "_delay", new FloatValueRef(delay));
             return anim;
         }

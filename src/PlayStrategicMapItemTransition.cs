@@ -28,7 +28,7 @@ namespace Rentetor.ValleLia.StrategicMap
             private FloatValueRef _delay;
 
             public string AnimationId => _animationId.SafeGetOrDefault();
-            public bool Sequencial => _sequencial.SafeGetOrDefault();
+            public bool Sequential => _sequencial.SafeGetOrDefault();
             public float Delay => _delay.SafeGetOrDefault();
         }
 
@@ -59,7 +59,7 @@ namespace Rentetor.ValleLia.StrategicMap
         {
             using (_ = PoolableList<WaitForRentetorCoroutine>.Pool(out List<WaitForRentetorCoroutine> routines))
             {
-                bool sequencial = anim.Sequencial;
+                bool sequential = anim.Sequential;
                 float delay = anim.Delay;
 
                 foreach (T item in items)
@@ -67,7 +67,7 @@ namespace Rentetor.ValleLia.StrategicMap
                     IEnumerator instruction = PlayAnim(item, anim);
                     // Sequential mode waits for each item before starting the next; otherwise
                     // routines are started and collected to be awaited together.
-                    if (sequencial) yield return instruction;
+                    if (sequential) yield return instruction;
                     else CoroutineHelper.StartAndAddRoutine(instruction, routines);
                     // The delay applies in both modes, spacing the start of each item; with 3
                     // items and a delay of 0.2 the last starts after 0.6 seconds.

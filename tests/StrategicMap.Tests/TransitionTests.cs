@@ -265,9 +265,9 @@ public class TransitionTests
         object anim = CampaignScene.Get(paths, "_anim");
         Set(anim, "_delay", new FloatValueRef(0.09f));
         // 3-frame animations, 0.09 s delay (6 frames of 1/60 s): starts 6 frames apart together, 9 in sequence.
-        foreach (var (sequencial, spacing) in new[] { (false, 6), (true, 9) })
+        foreach (var (sequential, spacing) in new[] { (false, 6), (true, 9) })
         {
-            Set(anim, "_sequencial", new BoolValueRef(sequencial));
+            Set(anim, "_sequencial", new BoolValueRef(sequential));
             Set(paths, "_anim", anim);
             var starts = StartFrames(scene, paths);
             Assert.Equal(new[] { "Gate-Ford", "Mill-Tower" }, starts.Keys.OrderBy(k => k));
